@@ -1,0 +1,4 @@
+namespace HybridAd.Web.Api;
+
+/// <summary>Wire shape for a license key reference.</summary>
+public sealed record LicenseKeyDto(string Key);

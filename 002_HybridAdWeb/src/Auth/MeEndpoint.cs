@@ -1,0 +1,16 @@
+using HybridAd.Web.Licensing;
+using HybridAd.Web.Settings;
+
+namespace HybridAd.Web.Auth;
+
+/// <summary>
+/// Credentials for console sign-in with a local account.
+/// </summary>
+public sealed record LocalSignInRequest(string Username, string Password);
+
+/// <summary>
+/// Current-user state the console reads on load.
+/// </summary>
+public sealed record MeDto(bool Authenticated, string Name, string Method, IReadOnlyList<string> Roles,
+                           bool SetupRequired, SignInOptionsDto Options,
+                           LicenseSummaryDto License, string DirectoryAccess, ProductDto Product);

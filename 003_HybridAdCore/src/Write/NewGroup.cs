@@ -1,0 +1,14 @@
+using HybridAd.Core.Model;
+
+namespace HybridAd.Core.Write;
+
+/// <summary>
+/// Input for <see cref="IAdWriter.CreateGroupAsync"/>.
+/// </summary>
+public sealed record NewGroup(
+    string ParentDn,
+    string Name,
+    string SamAccountName,
+    GroupScope Scope,
+    bool IsSecurity,
+    string? Description);
