@@ -363,7 +363,7 @@ public DemoOnPremDirectory(string seedUsersJsonPath)
             new("name", new[] { o.Name }, "Unicode String"),
             new("objectCategory", new[] { $"CN={o.Kind},CN=Schema,{Config}" }, "Distinguished Name"),
             new("objectClass", new[] { "top", o.Kind.ToString().ToLowerInvariant() }, "Object Identifier"),
-            new("objectGUID", new[] { o.ObjectGuid.ToString() }, "GUID", System: true),
+            new("objectGUID", new[] { o.ObjectGuid.ToString() }, "GUID", IsBinary: true),
             new("whenChanged", new[] { DateTimeOffset.UtcNow.AddDays(-3).ToString("yyyyMMddHHmmss.0Z") }, "Generalized Time"),
             new("whenCreated", new[] { DateTimeOffset.UtcNow.AddDays(-30).ToString("yyyyMMddHHmmss.0Z") }, "Generalized Time"),
         };
@@ -376,10 +376,10 @@ public DemoOnPremDirectory(string seedUsersJsonPath)
             if (user.Mail is not null) v.Add(new("mail", new[] { user.Mail }, "Unicode String"));
             v.Add(new("userAccountControl", new[] { user.Enabled ? "512" : "514" }, "Integer"));
             if (user.ConsistencyGuid is not null)
-                v.Add(new("mS-DS-ConsistencyGuid", new[] { new Guid(user.ConsistencyGuid).ToString() }, "GUID", System: true));
+                v.Add(new("mS-DS-ConsistencyGuid", new[] { new Guid(user.ConsistencyGuid).ToString() }, "GUID", IsBinary: true));
         }
         if (o.Kind is ObjectKind.User or ObjectKind.Computer or ObjectKind.Group)
-            v.Add(new("objectSid", new[] { DemoSid(dn) }, "SID", System: true));
+            v.Add(new("objectSid", new[] { DemoSid(dn) }, "SID", IsBinary: true));
         return Task.FromResult<IReadOnlyList<AttributeValue>?>(v.OrderBy(a => a.Name, StringComparer.OrdinalIgnoreCase).ToList());
     }
 
@@ -397,12 +397,12 @@ public DemoOnPremDirectory(string seedUsersJsonPath)
         {
             new TrustInfo("partner.example", "PARTNER", "partner.example",
                           TrustDirection.Bidirectional, TrustType.Uplevel,
-                          IsTransitive: true, IsForest: true, WithinForest: false, TrustsSidHistory: true,
-                          WhenCreated: DateTimeOffset.UtcNow.AddDays(-40), DistinguishedName: "CN=partner.example,CN=System,DC=contoso,DC=com"),
+                          IsTransitive: true, IsForestTrust: true, SelectiveAuthentication: false, SidFilteringQuarantined: false,
+                          WhenChanged: DateTimeOffset.UtcNow.AddDays(-40), Dn: "CN=partner.example,CN=System,DC=contoso,DC=com"),
             new TrustInfo("legacy.local", "LEGACY", "legacy.local",
                           TrustDirection.Outbound, TrustType.Uplevel,
-                          IsTransitive: false, IsForest: false, WithinForest: false, TrustsSidHistory: false,
-                          WhenCreated: DateTimeOffset.UtcNow.AddDays(-400), DistinguishedName: "CN=legacy.local,CN=System,DC=contoso,DC=com"),
+                          IsTransitive: false, IsForestTrust: false, SelectiveAuthentication: false, SidFilteringQuarantined: true,
+                          WhenChanged: DateTimeOffset.UtcNow.AddDays(-400), Dn: "CN=legacy.local,CN=System,DC=contoso,DC=com"),
         });
 
     public Task<IReadOnlyList<GpoInfo>> ListGposAsync(CancellationToken ct = default) =>
@@ -423,9 +423,9 @@ public DemoOnPremDirectory(string seedUsersJsonPath)
     public Task<IReadOnlyList<DnsZoneInfo>> ListDnsZonesAsync(CancellationToken ct = default) =>
         Task.FromResult<IReadOnlyList<DnsZoneInfo>>(new[]
         {
-            new DnsZoneInfo("contoso.com", ZoneDn, "DomainDnsZones", Reverse: false, RecordCount: 9),
-            new DnsZoneInfo("_msdcs.contoso.com", "DC=_msdcs.contoso.com,CN=MicrosoftDNS,DC=ForestDnsZones,DC=contoso,DC=com", "ForestDnsZones", Reverse: false, RecordCount: 6),
-            new DnsZoneInfo("0.168.192.in-addr.arpa", RevZoneDn, "DomainDnsZones", Reverse: true, RecordCount: 3),
+            new DnsZoneInfo("contoso.com", ZoneDn, "DomainDnsZones", IsReverse: false, RecordCount: 9),
+            new DnsZoneInfo("_msdcs.contoso.com", "DC=_msdcs.contoso.com,CN=MicrosoftDNS,DC=ForestDnsZones,DC=contoso,DC=com", "ForestDnsZones", IsReverse: false, RecordCount: 6),
+            new DnsZoneInfo("0.168.192.in-addr.arpa", RevZoneDn, "DomainDnsZones", IsReverse: true, RecordCount: 3),
         });
 
     /// <summary>

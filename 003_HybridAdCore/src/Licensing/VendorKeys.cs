@@ -16,7 +16,7 @@ public enum LicenseStatus
     /// <summary>Valid and within any term.</summary>
     Valid,
     /// <summary>Past the term but within the patch grace window — patches still install.</summary>
-    ExpiredInGrace,
+    Expiring,
     /// <summary>Past the patch-grace window — the last Valid build's snapshot runs.</summary>
     Expired,
     /// <summary>Not licenceable as signed: a bad signature, wrong scope, or malformed.</summary>

@@ -48,5 +48,7 @@ public enum ObjectKind
     SiteLinkBridge,
     GroupPolicy,
     DnsZone,
-    DnsNode
+    DnsNode,
+    /// <summary>An Entra ID user with no on-premises object, shown among search results.</summary>
+    CloudUser
 }

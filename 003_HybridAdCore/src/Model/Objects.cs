@@ -1,5 +1,3 @@
-using HybridAd.Core.Constants;
-
 namespace HybridAd.Core.Model;
 
 /// <summary>
@@ -10,7 +8,7 @@ public sealed record AttributeValue(
     string Name,
     IReadOnlyList<string> Values,
     string? Syntax,
-    bool IsBinary,
+    bool IsBinary = false,
     IReadOnlyList<string>? RawValues = null)
 {
     /// <summary>

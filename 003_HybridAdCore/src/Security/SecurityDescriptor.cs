@@ -233,6 +233,31 @@ public sealed class Ace
         return a;
     }
 
+    /// <summary>
+    /// Binary form, the inverse of <see cref="Parse"/>: an unmodelled ACE is written back
+    /// verbatim, and an object ACE carries the flags for the GUIDs it has.
+    /// </summary>
+    public byte[] ToBytes()
+    {
+        if (Raw is not null) return Raw;
+        var sid = Core.Security.Sid.ToBytes(Sid);
+        var guids = new[] { ObjectType, InheritedObjectType }.Where(g => g is not null).Select(g => g!.Value).ToList();
+        var head = IsObjectAce ? 12 + 16 * guids.Count : 8;
+        var buf = new byte[head + sid.Length];
+        buf[0] = Type;
+        buf[1] = Flags;
+        BinaryPrimitives.WriteUInt16LittleEndian(buf.AsSpan(2), (ushort)buf.Length);
+        BinaryPrimitives.WriteUInt32LittleEndian(buf.AsSpan(4), Mask);
+        if (IsObjectAce)
+        {
+            BinaryPrimitives.WriteUInt32LittleEndian(buf.AsSpan(8),
+                (ObjectType is null ? 0 : ObjectTypePresent) | (InheritedObjectType is null ? 0 : InheritedObjectTypePresent));
+            for (var i = 0; i < guids.Count; i++) guids[i].TryWriteBytes(buf.AsSpan(12 + 16 * i));
+        }
+        sid.CopyTo(buf, head);
+        return buf;
+    }
+
     /// <summary>SDDL ACE string, e.g. "OA;;WP;bf967aba-…;;S-1-5-21-…".</summary>
     public string ToSddl()
     {
