@@ -14,4 +14,4 @@ public sealed record AceDto(
     int Flags,
     Guid? ObjectType,
     Guid? InheritedObjectType,
-    bool Opaque);
+    bool Opaque = false);

@@ -53,7 +53,7 @@ public static class SecurityEndpoints
                 dn, sd.Owner, sd.Owner == null ? null : Trustee(sd.Owner),
                 sd.IsProtected, classes,
                 (sd.Dacl ?? []).Select(a => a.Raw != null
-                    ? new AceDto("", "(unsupported entry)", "Unknown", false, 0, a.Flags, null, null, Unsupported: true)
+                    ? new AceDto("", "(unsupported entry)", "Unknown", false, 0, a.Flags, null, null, Opaque: true)
                     : new AceDto(a.Sid, Trustee(a.Sid), Kind(a.Sid), a.IsDeny, a.Mask, a.Flags,
                         a.ObjectType, a.InheritedObjectType)).ToList()));
         });

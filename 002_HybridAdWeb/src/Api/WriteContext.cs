@@ -168,7 +168,7 @@ public sealed class WriteContext
             // Matches on the on-premises DN, ignoring case. Cloud-only entries have a null OnPrem,
             // and the "== true" check skips them.
             var user = merged.FirstOrDefault(x => x.OnPrem?.DistinguishedName.Equals(dn, StringComparison.OrdinalIgnoreCase) == true);
-            return user?.Source == Core.Model.IdentitySource.OnPremSynced
+            return user?.Source == Core.Model.IdentitySource.Synced
                 ? "This account is synced to Entra ID. Changes appear in the cloud after the next sync cycle."
                 : null;
         }

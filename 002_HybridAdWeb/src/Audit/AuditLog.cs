@@ -48,7 +48,7 @@ public sealed class AuditLog : IHostedService, IDisposable
         _settings = settings;
         _log      = log;
         Dir       = Path.Combine(settings.DataDir, "audit");
-        Directory.CreateDirectory(Dir);
+        System.IO.Directory.CreateDirectory(Dir);
     }
 
     /// <summary>
@@ -65,7 +65,7 @@ public sealed class AuditLog : IHostedService, IDisposable
 
     /// <summary>Every sorted day that has a file, newest first.</summary>
     public IEnumerable<DateOnly> Days() =>
-        Directory.EnumerateFiles(Dir, "*.jsonl")
+        System.IO.Directory.EnumerateFiles(Dir, "*.jsonl")
             .Select(f => DateOnly.TryParseExact(
                 Path.GetFileNameWithoutExtension(f), "yyyy-MM-dd", out var d) ? d : (DateOnly?)null)
             .Where(d => d is not null).Select(d => d!.Value).OrderByDescending(d => d);

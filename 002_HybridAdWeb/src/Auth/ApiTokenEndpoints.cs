@@ -24,6 +24,12 @@ public sealed record TokenDto(
 /// </summary>
 public sealed record CreatedTokenDto(TokenDto Token, string Secret);
 
+/// <summary>
+/// A token to mint: Roles are intersected with the caller's; ExpiresDays outside 1-3650, or null,
+/// means it never expires.
+/// </summary>
+public sealed record NewTokenRequest(string Name, List<string> Roles, int? ExpiresDays);
+
 public static class ApiTokenEndpoints
 {
     // Administration happens through the web only — a token can never mint another

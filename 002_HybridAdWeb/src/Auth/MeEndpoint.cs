@@ -1,4 +1,3 @@
-using HybridAd.Web.Licensing;
 using HybridAd.Web.Settings;
 
 namespace HybridAd.Web.Auth;
@@ -11,6 +10,6 @@ public sealed record LocalSignInRequest(string Username, string Password);
 /// <summary>
 /// Current-user state the console reads on load.
 /// </summary>
-public sealed record MeDto(bool Authenticated, string Name, string Method, IReadOnlyList<string> Roles,
-                           bool SetupRequired, SignInOptionsDto Options,
-                           LicenseSummaryDto License, string DirectoryAccess, ProductDto Product);
+public sealed record MeDto(bool Authenticated, string? User, string? Method, IReadOnlyList<string> Roles,
+                           bool NeedsSetup, SignInOptionsDto SignIn,
+                           LicenseSummaryDto License, string Credentials, ProductDto Product);

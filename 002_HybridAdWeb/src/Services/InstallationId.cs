@@ -43,7 +43,7 @@ public sealed class InstallationId
         // If the write fails, a new value is generated at every start, so the fingerprint changes
         // between runs.
         var v2 = Convert.ToHexString(RandomNumberGenerator.GetBytes(16));
-        try { Directory.CreateDirectory(dataDir); File.WriteAllText(path, v2); } catch { }
+        try { System.IO.Directory.CreateDirectory(dataDir); File.WriteAllText(path, v2); } catch { }
         return v2;
     }
 

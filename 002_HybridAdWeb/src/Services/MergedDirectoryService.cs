@@ -3,7 +3,6 @@ using HybridAd.Core.Merge;
 using HybridAd.Core.Model;
 using HybridAd.Core.Security;
 using Microsoft.Extensions.Caching.Memory;
-using HybridAd.Web.Middleware;
 
 namespace HybridAd.Web.Services;
 
