@@ -28,10 +28,10 @@ public interface ICloudDirectoryWriter
     Task UpdateUserAsync(string id, IReadOnlyDictionary<string, string> properties, CancellationToken ct = default);
 
     /// <summary>Creates a cloud user and returns its id.</summary>
-    Task<string> CreateUserAsync(NewCloudUser user, CancellationToken ct = default);
+    Task<string?> CreateUserAsync(NewCloudUser user, CancellationToken ct = default);
 
     /// <summary>Creates a cloud group and returns its id.</summary>
-    Task<string> CreateGroupAsync(NewCloudGroup group, CancellationToken ct = default);
+    Task<string?> CreateGroupAsync(NewCloudGroup group, CancellationToken ct = default);
 
     /// <summary>Deletes a cloud user (soft-delete to the recycle bin).</summary>
     Task DeleteUserAsync(string id, CancellationToken ct = default);
