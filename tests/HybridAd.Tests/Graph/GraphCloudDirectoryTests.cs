@@ -39,15 +39,17 @@ public sealed class GraphCloudDirectoryTests
         return new GraphCloudDirectory(options, http, new ClientCertificateTokenProvider(options, http));
     }
 
-    // Password changes and business phones are not in the directory's own selects, so they are read raw.
+    // Password changes and business phones are not in the directory's own selects, so they are read raw
+    // (one page of up to 999 users holds every user of the stand-in).
     private static async Task<JsonElement> ReadUserRaw(string id, string select)
     {
         var options = Options();
         using var http = new HttpClient();
-        using var req = new HttpRequestMessage(HttpMethod.Get, $"{options.GraphBaseUrl}/users/{id}?$select={select}");
+        using var req = new HttpRequestMessage(HttpMethod.Get, $"{options.GraphBaseUrl}/users?$select=id,{select}&$top=999");
         req.Headers.Authorization = new AuthenticationHeaderValue("Bearer", await new ClientCertificateTokenProvider(options, http).GetTokenAsync());
         using var res = await http.SendAsync(req);
-        return JsonDocument.Parse(await res.EnsureSuccessStatusCode().Content.ReadAsStringAsync()).RootElement.Clone();
+        using var page = JsonDocument.Parse(await res.EnsureSuccessStatusCode().Content.ReadAsStringAsync());
+        return page.RootElement.GetProperty("value").EnumerateArray().Single(u => u.GetProperty("id").GetString() == id).Clone();
     }
 
     [Fact]
@@ -93,7 +95,8 @@ public sealed class GraphCloudDirectoryTests
         try
         {
             async Task<CloudUser> Read() => await dir.ListUsersAsync().SingleAsync(u => u.Id == id);
-            Assert.Equal((upn, "Graph Test", true), ((await Read()).UserPrincipalName, (await Read()).DisplayName, (await Read()).AccountEnabled));
+            var user = await Read();
+            Assert.Equal((upn, "Graph Test", true), (user.UserPrincipalName, user.DisplayName, user.AccountEnabled));
 
             await dir.UpdateUserAsync(id, new Dictionary<string, string> { ["displayName"] = "Graph Test Renamed", ["businessPhones"] = "+44 20 7946 0000" });
             await dir.SetAccountEnabledAsync(id, false);
