@@ -4,7 +4,6 @@ using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using HybridAd.Core.Abstractions;
 using HybridAd.Core.Model;
-using HybridAd.Core.Replication;
 using HybridAd.Core.Security;
 using HybridAd.Core.Write;
 
@@ -83,7 +82,7 @@ public sealed partial class LdapOnPremDirectory : IOnPremDirectory, IOnPremDirec
             Kind = kind,
             Description = Str(e, "description"),
             Enabled = (kind is ObjectKind.User or ObjectKind.Computer) && uac is { } u ? (u & 0x2) == 0 : null,
-            IsAdvanced = kind is ObjectKind.Container or ObjectKind.Unknown && DirectoryObject.IsAdvancedContainer(name),
+            IsAdvanced = kind is ObjectKind.Container or ObjectKind.Other && DirectoryObject.IsAdvancedContainer(name),
         };
     }
 
@@ -105,19 +104,19 @@ public sealed partial class LdapOnPremDirectory : IOnPremDirectory, IOnPremDirec
             "site" => ObjectKind.Site,
             "serverscontainer" => ObjectKind.ServersContainer,
             "server" => ObjectKind.Server,
-            "ntdsdsa" => ObjectKind.NtdsDsa,
+            "ntdsdsa" => ObjectKind.NtdsSettings,
             "ntdsconnection" => ObjectKind.NtdsConnection,
-            "ntdssitesettings" => ObjectKind.NtdsSiteSettings,
+            "ntdssitesettings" => ObjectKind.SiteSettings,
             "subnetcontainer" => ObjectKind.SubnetsContainer,
             "subnet" => ObjectKind.Subnet,
-            "intersitetransportcontainer" => ObjectKind.InterSiteTransportContainer,
-            "intersitetransport" => ObjectKind.InterSiteTransport,
+            "intersitetransportcontainer" => ObjectKind.TransportsContainer,
+            "intersitetransport" => ObjectKind.Transport,
             "sitelink" => ObjectKind.SiteLink,
             "sitelinkbridge" => ObjectKind.SiteLinkBridge,
-            "grouppolicycontainer" => ObjectKind.GroupPolicyContainer,
+            "grouppolicycontainer" => ObjectKind.GroupPolicy,
             "dnszone" => ObjectKind.DnsZone,
             "dnsnode" => ObjectKind.DnsNode,
-            _ => ObjectKind.Unknown,
+            _ => ObjectKind.Other,
         };
     }
 
@@ -306,63 +305,8 @@ public sealed partial class LdapOnPremDirectory : IOnPremDirectory, IOnPremDirec
             {
                 await Send(conn, new ModifyRequest(nodeDn, DirectoryAttributeOperation.Add, "dnsRecord", record), ct);
             }
-            return new WriteResult { Success = true, Serial = serial };
+            return new WriteResult(nodeDn, nodeDn, ["dnsRecord"]);
         }, zoneDn, "add DNS record");
-
-    public Task<WriteResult> UpdateDnsRecordAsync(string zoneDn, string name, string type, string oldData,
-        string newData, int ttl, CancellationToken ct = default) =>
-        Run(async () =>
-        {
-            using var conn = Connect(true);
-            string nodeDn = NodeDn(zoneDn, name);
-            var node = await ReadOn(conn, nodeDn, new[] { "dnsRecord" }, ct);
-            uint serial = await BumpSoaAsync(conn, zoneDn, ct);
-            // Value-precise delete and add in one request, so readers never observe a half-applied change.
-            var modify = new ModifyRequest(nodeDn);
-            // With no node or no matching old value, the request holds only the Add, so the update
-            // acts as an insert.
-            var stale = node == null ? new List<byte[]>() : Records(node).Where(r => SameRecord(r, type, oldData)).ToList();
-            if (stale.Count > 0)
-            {
-                var remove = new DirectoryAttributeModification { Name = "dnsRecord", Operation = DirectoryAttributeOperation.Delete };
-                foreach (var r in stale)
-                    remove.Add(r);
-                modify.Modifications.Add(remove);
-            }
-            var add = new DirectoryAttributeModification { Name = "dnsRecord", Operation = DirectoryAttributeOperation.Add };
-            add.Add(Encode(type, newData, ttl, serial));
-            modify.Modifications.Add(add);
-            await Send(conn, modify, ct);
-            return new WriteResult { Success = true, Serial = serial };
-        }, zoneDn, "update DNS record");
-
-    public Task<WriteResult> DeleteDnsRecordAsync(string zoneDn, string name, string type, string data,
-        CancellationToken ct = default) =>
-        Run(async () =>
-        {
-            using var conn = Connect(true);
-            string nodeDn = NodeDn(zoneDn, name);
-            var node = await ReadOn(conn, nodeDn, new[] { "dnsRecord" }, ct);
-            var records = node == null ? new List<byte[]>() : Records(node);
-            byte[][] matching = records.Where(r => SameRecord(r, type, data)).ToArray();
-            // hasOther is false when every stored value matches or the node holds no records. In
-            // that case the whole node is deleted rather than left empty.
-            bool hasOther = matching.Length < records.Count;
-            if (hasOther)
-            {
-                // Other records stay on the node: remove just the matching values.
-                if (matching.Length > 0)
-                    await Send(conn, new ModifyRequest(nodeDn, DirectoryAttributeOperation.Delete, "dnsRecord", matching), ct);
-            }
-            else if (node != null)
-            {
-                await Send(conn, new DeleteRequest(nodeDn), ct);
-            }
-            // Here the serial is raised after the node change, and it is raised even when no value
-            // matched and nothing was removed.
-            uint serial = await BumpSoaAsync(conn, zoneDn, ct);
-            return new WriteResult { Success = true, Serial = serial };
-        }, zoneDn, "delete DNS record");
 
     private static string Rdn(string name)
     {

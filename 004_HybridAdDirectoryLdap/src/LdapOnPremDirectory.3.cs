@@ -35,7 +35,7 @@ public sealed partial class LdapOnPremDirectory : IOnPremDirectory, IOnPremDirec
                 {
                     0x8 => RightKind.ValidatedWrite,
                     0x30 => RightKind.PropertySet,
-                    _ => RightKind.ControlAccess
+                    _ => RightKind.ExtendedRight
                 };
                 // appliesTo values that aren't GUIDs are dropped instead of failing the whole
                 // right.
@@ -68,7 +68,7 @@ public sealed partial class LdapOnPremDirectory : IOnPremDirectory, IOnPremDirec
             {
                 byte[]? guid = Bytes(entry, "schemaIDGUID");
                 if (guid is not null && guid.Length == 16)
-                    rights.Add(new RightInfo(new Guid(guid), Str(entry, "lDAPDisplayName") ?? "?", RightKind.ObjectClass, Array.Empty<Guid>()));
+                    rights.Add(new RightInfo(new Guid(guid), Str(entry, "lDAPDisplayName") ?? "?", RightKind.Class, Array.Empty<Guid>()));
             }
         }
 
@@ -77,10 +77,21 @@ public sealed partial class LdapOnPremDirectory : IOnPremDirectory, IOnPremDirec
         return rights.Count == 0 ? AdRights.BuiltInCatalogue() : rights;
     }
 
+    public async Task<byte[]?> GetSecurityDescriptorAsync(string dn, CancellationToken ct = default)
+    {
+        using LdapConnection conn = Connect(true);
+        var req = new SearchRequest(dn, "(objectClass=*)", SearchScope.Base, "nTSecurityDescriptor");
+        // Without the flags control the SACL is asked for too, and an account that may not read
+        // it gets no descriptor at all.
+        req.Controls.Add(new SecurityDescriptorFlagControl(SecurityMasks.Owner | SecurityMasks.Group | SecurityMasks.Dacl));
+        var res = (SearchResponse)await Send(conn, req, ct);
+        return res.Entries.Count == 0 ? null : Bytes(res.Entries[0], "nTSecurityDescriptor");
+    }
+
     public Task<WriteResult> SetSecurityDescriptorAsync(string dn, byte[] descriptor, bool includeOwner, CancellationToken ct = default) =>
         Run(async () =>
         {
-            using LdapConnection conn = Connect(secure: true);
+            using LdapConnection conn = Connect(true);
             var req = new ModifyRequest(dn, []);
             var attribute = new DirectoryAttributeModification { Name = "nTSecurityDescriptor", Operation = DirectoryAttributeOperation.Replace };
             attribute.Add(descriptor);
@@ -104,7 +115,7 @@ public sealed partial class LdapOnPremDirectory : IOnPremDirectory, IOnPremDirec
         {
             // An empty change list returns at once, without opening a connection.
             if (changes.Count == 0) return new WriteResult(dn, null, Array.Empty<string>());
-            using LdapConnection conn = Connect(secure: true);
+            using LdapConnection conn = Connect(true);
             var request = new ModifyRequest(dn);
             foreach (AttributeChange change in changes)
                 request.Modifications.Add(ToModification(change));
@@ -116,7 +127,7 @@ public sealed partial class LdapOnPremDirectory : IOnPremDirectory, IOnPremDirec
                                               bool unlock, CancellationToken ct = default) =>
         Run(async () =>
         {
-            using LdapConnection conn = Connect(secure: true);
+            using LdapConnection conn = Connect(true);
             var request = new ModifyRequest(dn);
             request.Modifications.Add(new DirectoryAttributeModification
             {
@@ -140,7 +151,7 @@ public sealed partial class LdapOnPremDirectory : IOnPremDirectory, IOnPremDirec
     public Task<WriteResult> SetEnabledAsync(string dn, bool enabled, CancellationToken ct = default) =>
         Run(async () =>
         {
-            using LdapConnection conn = Connect(secure: true);
+            using LdapConnection conn = Connect(true);
             SearchResultEntry entry = await ReadOn(conn, dn, ["userAccountControl"], ct)
                 ?? throw new DirectoryWriteException("The object no longer exists.", "notfound");
             // If the attribute can't be read as an int, the value falls back to the normal-account
@@ -160,7 +171,7 @@ public sealed partial class LdapOnPremDirectory : IOnPremDirectory, IOnPremDirec
     public Task<WriteResult> UnlockAsync(string dn, CancellationToken ct = default) =>
         Run(async () =>
         {
-            using LdapConnection conn = Connect(secure: true);
+            using LdapConnection conn = Connect(true);
             var request = new ModifyRequest(dn, DirectoryAttributeOperation.Replace, "lockoutTime", "0");
             await Send(conn, request, ct);
             return new WriteResult(dn, null, ["lockoutTime"]);
@@ -169,7 +180,7 @@ public sealed partial class LdapOnPremDirectory : IOnPremDirectory, IOnPremDirec
     public Task<WriteResult> AddGroupMemberAsync(string groupDn, string memberDn, CancellationToken ct = default) =>
         Run(async () =>
         {
-            using LdapConnection conn = Connect(secure: true);
+            using LdapConnection conn = Connect(true);
             try
             {
                 await Send(conn, new ModifyRequest(groupDn, DirectoryAttributeOperation.Add, "member", memberDn), ct);
@@ -184,7 +195,7 @@ public sealed partial class LdapOnPremDirectory : IOnPremDirectory, IOnPremDirec
     public Task<WriteResult> RemoveGroupMemberAsync(string groupDn, string memberDn, CancellationToken ct = default) =>
         Run(async () =>
         {
-            using LdapConnection conn = Connect(secure: true);
+            using LdapConnection conn = Connect(true);
             await Send(conn, new ModifyRequest(groupDn, DirectoryAttributeOperation.Delete, "member", memberDn), ct);
             return new WriteResult(groupDn, null, ["member"]);
         }, groupDn, "remove member");
@@ -194,7 +205,7 @@ public sealed partial class LdapOnPremDirectory : IOnPremDirectory, IOnPremDirec
         {
             // The RDN is the first RFC 2253 component; LDAP splits it on an unescaped comma.
             string rdn = dn[..IndexOfUnescapedComma(dn)];
-            using LdapConnection conn = Connect(secure: true);
+            using LdapConnection conn = Connect(true);
             // The same RDN is kept under the new parent. The new DN is rebuilt from that RDN and
             // the parent, for example "CN=Ann" and "OU=B,DC=x" give "CN=Ann,OU=B,DC=x".
             await Send(conn, new ModifyDNRequest(dn, newParentDn, rdn) { DeleteOldRdn = true }, ct);
@@ -210,7 +221,7 @@ public sealed partial class LdapOnPremDirectory : IOnPremDirectory, IOnPremDirec
             // changes.
             string attr = compDn[..compDn.IndexOf('=')];
             string newRdn = $"{attr}={EscapeRdn(newName)}";
-            using LdapConnection conn = Connect(secure: true);
+            using LdapConnection conn = Connect(true);
             await Send(conn, new ModifyDNRequest(dn, parent, newRdn) { DeleteOldRdn = true }, ct);
             return new WriteResult(dn, $"{newRdn},{parent}", [attr]);
         }, dn, "rename");
@@ -218,7 +229,7 @@ public sealed partial class LdapOnPremDirectory : IOnPremDirectory, IOnPremDirec
     public Task<WriteResult> DeleteAsync(string dn, bool subtree, CancellationToken ct = default) =>
         Run(async () =>
         {
-            using LdapConnection conn = Connect(secure: true);
+            using LdapConnection conn = Connect(true);
             var request = new DeleteRequest(dn);
             // Microsoft's tree-delete control deletes a container and everything below it in one
             // request; it is sent as critical.
@@ -243,7 +254,7 @@ public sealed partial class LdapOnPremDirectory : IOnPremDirectory, IOnPremDirec
         {
             // The name is escaped as an RDN value, while ParentDn is used as given.
             string dn = $"CN={EscapeRdn(u.Name)},{u.ParentDn}";
-            using LdapConnection conn = Connect(secure: true);
+            using LdapConnection conn = Connect(true);
 
             var add = new AddRequest(dn, "user");
             add.Attributes.Add(new DirectoryAttribute("sAMAccountName", u.SamAccountName));
@@ -294,12 +305,12 @@ public sealed partial class LdapOnPremDirectory : IOnPremDirectory, IOnPremDirec
             int kind = g.Scope switch
             {
                 GroupScope.Global => 0x2,
-                GroupScope.Domain => 0x4,
+                GroupScope.DomainLocal => 0x4,
                 _ => 0x8
             };
             if (g.IsSecurity) kind |= GroupTypeSecurity;
 
-            using LdapConnection conn = Connect(secure: true);
+            using LdapConnection conn = Connect(true);
             var add = new AddRequest(dn, "group");
             add.Attributes.Add(new DirectoryAttribute("sAMAccountName", g.SamAccountName));
             add.Attributes.Add(new DirectoryAttribute("groupType", kind.ToString()));
@@ -312,7 +323,7 @@ public sealed partial class LdapOnPremDirectory : IOnPremDirectory, IOnPremDirec
         Run(async () =>
         {
             string dn = $"OU={EscapeRdn(ou.Name)},{ou.ParentDn}";
-            using LdapConnection conn = Connect(secure: true);
+            using LdapConnection conn = Connect(true);
             var add = new AddRequest(dn, "organizationalUnit");
             if (!string.IsNullOrEmpty(ou.Description)) add.Attributes.Add(new DirectoryAttribute("description", ou.Description));
             await Send(conn, add, ct);
@@ -325,7 +336,7 @@ public sealed partial class LdapOnPremDirectory : IOnPremDirectory, IOnPremDirec
             // A computer account's name is the machine name without the trailing "$".
             string machine = c.Name.TrimEnd('$').ToUpperInvariant();
             string dn = $"CN={EscapeRdn(machine)},{c.ParentDn}";
-            using LdapConnection conn = Connect(secure: true);
+            using LdapConnection conn = Connect(true);
             var add = new AddRequest(dn, "computer");
             add.Attributes.Add(new DirectoryAttribute("sAMAccountName", $"{machine}$"));
             // 0x1000 marks a workstation trust account, and 0x20 lets it be created without a
@@ -336,24 +347,13 @@ public sealed partial class LdapOnPremDirectory : IOnPremDirectory, IOnPremDirec
             return new WriteResult(dn, dn, ["objectClass", "sAMAccountName", "userAccountControl"]);
         }, c.ParentDn, "create computer");
 
-    public Task<WriteResult> CreateSiteAsync(NewSite s, CancellationToken ct = default) =>
-        Run(async () =>
-        {
-            string dn = $"CN={EscapeRdn(s.Name)},{s.ParentDn}";
-            using LdapConnection conn = Connect(secure: true);
-            var add = new AddRequest(dn, "site");
-            if (!string.IsNullOrEmpty(s.Description)) add.Attributes.Add(new DirectoryAttribute("description", s.Description));
-            await Send(conn, add, ct);
-            return new WriteResult(dn, dn, ["objectClass", "description"]);
-        }, s.ParentDn, "create site");
-
     public Task<WriteResult> CreateObjectAsync(NewObject o, CancellationToken ct = default) =>
         Run(async () =>
         {
             // The RDN and parent are joined as given, with no escaping here, so the caller must
             // pass an already valid RDN.
             string dn = $"{o.Rdn},{o.ParentDn}";
-            using LdapConnection conn = Connect(secure: true);
+            using LdapConnection conn = Connect(true);
             var add = new AddRequest(
                 dn,
                 [new DirectoryAttribute("objectClass", [.. o.ObjectClasses])]);

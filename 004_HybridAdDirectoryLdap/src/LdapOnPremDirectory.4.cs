@@ -25,7 +25,7 @@ public sealed partial class LdapOnPremDirectory : IOnPremDirectory, IOnPremDirec
     public Task<WriteResult> SetGpLinksAsync(string scopeDn, IReadOnlyList<GpLink> links, CancellationToken ct = default)
         => Run(async () =>
         {
-            using var conn = Connect(write: true);
+            using var conn = Connect(true);
             var value = GpLinkParser.Format(links);
             // An empty link list removes gPLink entirely instead of storing an empty string.
             var mod = value.Length == 0
@@ -38,7 +38,7 @@ public sealed partial class LdapOnPremDirectory : IOnPremDirectory, IOnPremDirec
     public Task<WriteResult> SetGpOptionsAsync(string scopeDn, bool blockInheritance, CancellationToken ct = default)
         => Run(async () =>
         {
-            using var conn = Connect(write: true);
+            using var conn = Connect(true);
             await Send(conn, new ModifyRequest(scopeDn, DirectoryAttributeOperation.Replace,
                 "gPOptions", blockInheritance ? "1" : "0"), ct);
             return new WriteResult(scopeDn, null, ["gPOptions"]);
@@ -64,7 +64,7 @@ public sealed partial class LdapOnPremDirectory : IOnPremDirectory, IOnPremDirec
             var dn = $"CN={guid},CN=Policies,CN=System,{root.DefaultNamingContext}";
             var path = $@"\\{domain}\SysVol\{domain}\Policies\{guid}";
 
-            using (var conn = Connect(write: true))
+            using (var conn = Connect(true))
             {
                 var add = new AddRequest(dn, "groupPolicyContainer");
                 add.Attributes.Add(new DirectoryAttribute("displayName", g.Name));
@@ -94,50 +94,6 @@ public sealed partial class LdapOnPremDirectory : IOnPremDirectory, IOnPremDirec
                 return new WriteResult(dn, dn, ["objectClass", "displayName", "gPCFileSysPath", path]);
             }
         }, "CN=Policies", "create GPO");
-
-    public Task<WriteResult> DeleteGpoAsync(string gpoDn, CancellationToken ct = default) => Run(async () =>
-    {
-        // Unlink it everywhere first (the thing the GPMC warns about), then remove the object.
-        var rdn = gpoDn[..IndexOfUnescapedComma(gpoDn)];
-        // Only a GUID-named RDN, e.g. CN={...}, triggers the unlink pass; any other name skips
-        // straight to the delete.
-        if (Guid.TryParse(rdn[(rdn.IndexOf('=') + 1)..], out var gpoId))
-        {
-            // "B" format gives the braced form, e.g. {0A1B...}, upper-cased to match how the GUID
-            // is written into gPLink values, so the substring filter below matches it.
-            var id = gpoId.ToString("B").ToUpperInvariant();
-            var root = await GetRootDseAsync(ct);
-            using var conn = Connect(write: true);
-            // The substring filter can also match values that only contain the GUID text, so each
-            // hit is parsed and checked again below before anything is written.
-            var req = new SearchRequest(root.DefaultNamingContext, $"(gPLink=*{id}*)", SearchScope.Subtree, "gPLink")
-            { SizeLimit = 0 };
-            var res = await Task.Run(() => (SearchResponse)conn.SendRequest(req), ct);
-            foreach (SearchResultEntry e in res.Entries)
-            {
-                if (!e.Attributes.Contains("gPLink") || e.Attributes["gPLink"].Count == 0) continue;
-                var raw = e.Attributes["gPLink"][0]!.ToString()!;
-                var links = GpLinkParser.Parse(raw);
-                // Entries whose parsed links do not name this GUID are left untouched.
-                if (!links.Any(l => l.GpoId == gpoId)) continue;
-                var kept = links.Where(l => l.GpoId != gpoId).ToList();
-
-                // Removing the last link deletes the attribute rather than writing an empty value.
-                var mod = kept.Count == 0
-                    ? new ModifyRequest(e.DistinguishedName, DirectoryAttributeOperation.Delete, "gPLink")
-                    : new ModifyRequest(e.DistinguishedName, DirectoryAttributeOperation.Replace,
-                        "gPLink", GpLinkParser.Format(kept));
-                // A scope that cannot be updated does not stop the deletion; its link is left
-                // pointing at the removed object.
-                try { await Send(conn, mod, ct); } catch { /* best effort */ }
-            }
-        }
-
-        // The delete runs even when the unlink pass was skipped or partly failed.
-        using (var conn = Connect(write: true))
-            await Send(conn, new DeleteRequest(gpoDn), ct);
-        return new WriteResult(gpoDn, null, ["deleted"]);
-    }, gpoDn, "delete GPO");
 
     // ---------- error shaping ----------
 

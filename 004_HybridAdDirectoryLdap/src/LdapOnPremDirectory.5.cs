@@ -11,10 +11,10 @@ namespace HybridAd.Directory.Ldap;
 
 public sealed partial class LdapOnPremDirectory : IOnPremDirectory, IOnPremDirectoryWriter
 {
-    public async Task<WriteResult> UpdateDnsRecordAsync(string zoneDn, string name, string type, string oldData, string newData, uint ttl, CancellationToken ct)
+    public Task<WriteResult> UpdateDnsRecordAsync(string zoneDn, string name, string type, string oldData, string newData, int ttl, CancellationToken ct = default) => Run(async () =>
     {
         string dn = NodeDn(zoneDn, name);
-        using LdapConnection c = Connect();
+        using LdapConnection c = Connect(true);
         SearchResultEntry e = await ReadOn(c, dn, ["dnsRecord"], ct) ?? throw new DirectoryWriteException("The record no longer exists. Refresh and try again.", "notfound");
         List<byte[]> records = Records(e);
         byte[] victim = records.FirstOrDefault(r => SameRecord(r, type, oldData)) ?? throw new DirectoryWriteException("The record no longer exists. Refresh and try again.", "notfound");
@@ -35,12 +35,12 @@ public sealed partial class LdapOnPremDirectory : IOnPremDirectory, IOnPremDirec
 
         await Send(c, write, ct);
         return new WriteResult(dn, null, ["dnsRecord"]);
-    }
+    }, zoneDn, "update DNS record");
 
-    public async Task<WriteResult> DeleteDnsRecordAsync(string zoneDn, string name, string type, string data, CancellationToken ct)
+    public Task<WriteResult> DeleteDnsRecordAsync(string zoneDn, string name, string type, string data, CancellationToken ct = default) => Run(async () =>
     {
         string dn = NodeDn(zoneDn, name);
-        using LdapConnection c = Connect();
+        using LdapConnection c = Connect(true);
         SearchResultEntry e = await ReadOn(c, dn, ["dnsRecord"], ct) ?? throw new DirectoryWriteException("The record no longer exists. Refresh and try again.", "notfound");
         List<byte[]> records = Records(e);
         byte[] victim = records.FirstOrDefault(r => SameRecord(r, type, data)) ?? throw new DirectoryWriteException("The record no longer exists. Refresh and try again.", "notfound");
@@ -69,12 +69,12 @@ public sealed partial class LdapOnPremDirectory : IOnPremDirectory, IOnPremDirec
         }
         await Send(c, write, ct);
         return new WriteResult(dn, null, ["dnsRecord"]);
-    }
+    }, zoneDn, "delete DNS record");
 
-    public async Task<WriteResult> CreateSiteAsync(NewSite s, CancellationToken ct)
+    public Task<WriteResult> CreateSiteAsync(NewSite s, CancellationToken ct = default) => Run(async () =>
     {
         string dn = "CN=" + EscapeRdn(s.Name) + "," + s.ParentDn;
-        using LdapConnection c = Connect();
+        using LdapConnection c = Connect(true);
 
         await Send(c, new AddRequest(dn, "site"), ct);
 
@@ -103,51 +103,5 @@ public sealed partial class LdapOnPremDirectory : IOnPremDirectory, IOnPremDirec
 
         string[] attrs = string.IsNullOrEmpty(s.SiteLinkDn) ? [] : ["siteList"];
         return new WriteResult(dn, null, ["objectClass", .. attrs]);
-    }
-
-    public async IAsyncEnumerable<AdPrincipal> ResolvePrincipalsAsync(IEnumerable<string> sids,
-        [System.Runtime.CompilerServices.EnumeratorCancellation] CancellationToken ct)
-    {
-        // Duplicates are removed ignoring case, so each SID is queried once and yielded once.
-        string[] unique = [.. new HashSet<string>(sids, StringComparer.OrdinalIgnoreCase)];
-        if (unique.Length == 0) yield break;
-
-        (LdapConnection conn, RootDse root) = await ConnectWithRootAsync(true, ct);
-        using (conn)
-        {
-            var found = new Dictionary<string, SidName>(StringComparer.OrdinalIgnoreCase);
-            // SIDs are looked up 40 per OR filter to keep each search request bounded; 100 SIDs
-            // take 3 searches.
-            foreach (string[] chunk in unique.Chunk(40))
-            {
-                string filter = "(|" + string.Concat(chunk.Select(s => "(objectSid=" + LdapOnPremDirectory.EscapeFilter(SidFilter.ToLdapBytes(s)) + ")")) + ")";
-                await foreach (SearchResultEntry e in SearchOn(conn, new SearchRequest(root.NcRoot, filter, SearchScope.Subtree, ["objectSid", "sAMAccountName", "userPrincipalName", "cn", "name", "objectClass"]), ct))
-                {
-                    byte[] sidBytes = e.Bytes("objectSid");
-                    if (sidBytes.Length == 0) continue;
-                    string sid = new SecurityIdentifier(sidBytes, 0).Value;
-                    string name = e.Value("sAMAccountName");
-                    if (name.Length == 0) name = e.Value("userPrincipalName");
-                    if (name.Length == 0) name = e.Value("cn");
-                    if (name.Length == 0) name = e.Value("name");
-                    // The last objectClass value is taken as the most specific class; a computer
-                    // entry also lists user, but computer comes later.
-                    string cls = e.Values("objectClass")[^1]?.ToString() switch
-                    {
-                        "user" => "User",
-                        "group" => "Group",
-                        "computer" => "Computer",
-                        "foreignSecurityPrincipal" => "Foreign",
-                        _ => "Unknown",
-                    };
-                    // An entry with no usable name falls back to showing its SID string.
-                    found[sid] = new SidName(sid, name.Length == 0 ? sid : name, cls);
-                }
-            }
-            // Results come back in input order; a SID missing from the directory gets its
-            // well-known name if it has one, or else its own SID string and "Unknown".
-            foreach (SidName p in unique.Select(s => found.TryGetValue(s, out SidName? v) ? v : AdRights.WellKnownName(s) ?? new SidName(s, s, "Unknown")))
-                yield return new AdPrincipal(p.Sid, p.Name, p.Class);
-        }
-    }
+    }, s.ParentDn, "create site");
 }

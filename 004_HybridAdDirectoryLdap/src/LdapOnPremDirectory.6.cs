@@ -33,7 +33,7 @@ public sealed partial class LdapOnPremDirectory : IOnPremDirectory, IOnPremDirec
             Scope = (groupType & 2) != 0 ? GroupScope.Global
                 : (groupType & 4) != 0 ? GroupScope.DomainLocal
                 : (groupType & 8) != 0 ? GroupScope.Universal
-                : GroupScope.None,
+                : GroupScope.Unknown,
             Mail = Str(entry, "mail"),
             Members = await ResolveAsync(Strs(entry, "member"), ct),
             MemberOf = await ResolveAsync(Strs(entry, "memberOf"), ct),
@@ -63,7 +63,7 @@ public sealed partial class LdapOnPremDirectory : IOnPremDirectory, IOnPremDirec
     /// The containers a GPO is linked to, searched under the default naming context and
     /// the sites container, each with its link's enforced, disabled and order values.
     /// </summary>
-    public async Task<IReadOnlyList<GpLinkTarget>> GetGpLinkedObjectsAsync(
+    public async Task<IReadOnlyList<GpLinkTarget>> GetGpoLinkTargetsAsync(
         Guid gpoId, CancellationToken ct = default)
     {
         var root = await GetRootDseAsync(ct);

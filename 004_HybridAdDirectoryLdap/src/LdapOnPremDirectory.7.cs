@@ -37,7 +37,7 @@ public sealed partial class LdapOnPremDirectory : IOnPremDirectory, IOnPremDirec
         }
     }
 
-    public async IAsyncEnumerable<DnsRecordInfo> EnumerateDnsRecordsAsync(
+    public async IAsyncEnumerable<DnsRecordInfo> ListDnsRecordsAsync(
         string zoneDn,
         [EnumeratorCancellation] CancellationToken ct = default)
     {

@@ -13,7 +13,7 @@ public sealed partial class LdapOnPremDirectory : IOnPremDirectory, IOnPremDirec
     // IOnPremDirectory — Query / IAsyncEnumerable
     // ------------------------------------------------------------------
 
-    public async IAsyncEnumerable<HybridAd.Core.Model.DirectoryUser> GetUsersStreamAsync(string? baseDn, [EnumeratorCancellation] CancellationToken ct)
+    public async IAsyncEnumerable<HybridAd.Core.Model.DirectoryUser> ListUsersAsync(string? baseDn = null, [EnumeratorCancellation] CancellationToken ct = default)
     {
         // Falls back to configured BaseDn, then to the RootDSE default naming context, so a null
         // argument still searches the whole domain.
@@ -24,8 +24,8 @@ public sealed partial class LdapOnPremDirectory : IOnPremDirectory, IOnPremDirec
         }
     }
 
-    public async IAsyncEnumerable<HybridAd.Core.Model.DirectoryObject> GetOuDescendantsStreamAsync(
-        string baseDn, [EnumeratorCancellation] CancellationToken ct)
+    public async IAsyncEnumerable<HybridAd.Core.Model.DirectoryObject> ListSubtreeAsync(
+        string baseDn, [EnumeratorCancellation] CancellationToken ct = default)
     {
         // The match-all filter returns every object under baseDn, including baseDn itself, since
         // the scope is subtree.

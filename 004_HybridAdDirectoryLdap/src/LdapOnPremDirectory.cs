@@ -39,7 +39,7 @@ public sealed partial class LdapOnPremDirectory : IOnPremDirectory, IOnPremDirec
 
     public Task<RootDse> GetRootDseAsync(CancellationToken ct = default) => Task.Run(() =>
     {
-        using var conn = Connect(useGc: false);
+        using var conn = Connect(!string.IsNullOrEmpty(_options.BindUser));
         var req = new SearchRequest(null, "(objectClass=*)", SearchScope.Base,
             "defaultNamingContext", "rootDomainNamingContext", "configurationNamingContext", "schemaNamingContext",
             "dnsHostName", "domainFunctionality", "forestFunctionality", "isGlobalCatalogReady", "supportedSASLMechanisms");
@@ -61,7 +61,7 @@ public sealed partial class LdapOnPremDirectory : IOnPremDirectory, IOnPremDirec
     }, ct);
 
     static readonly string[] UserAttributes =
-        ["objectSid", "sAMAccountName", "userPrincipalName", "displayName", "givenName", "sn", "mail", "description",
+        ["objectSid", "objectGUID", "mS-DS-ConsistencyGuid", "whenChanged", "sAMAccountName", "userPrincipalName", "displayName", "givenName", "sn", "mail", "description",
          "department", "title", "company", "manager", "telephoneNumber", "mobile", "streetAddress", "l", "st", "postalCode", "co",
          "physicalDeliveryOfficeName", "telephoneNumber;private", "homePhone", "facsimileTelephoneNumber", "pager", "ipPhone",
          "otherTelephone", "comment",
@@ -72,54 +72,32 @@ public sealed partial class LdapOnPremDirectory : IOnPremDirectory, IOnPremDirec
         ["distinguishedName", "objectSid", "objectGUID", "objectClass", "sAMAccountName", "userPrincipalName", "dNSHostName", "displayName",
          "mail", "description", "location", "info", "managedBy", "streetAddress", "l", "st", "postalCode", "co",
          "physicalDeliveryOfficeName", "telephoneNumber", "telephoneNumber;private", "homePhone", "facsimileTelephoneNumber",
-         "pager", "mobile", "ipPhone", "otherTelephone", "comment", "ou", "name", "adminCount", "isDeleted", "isCriticalSystemObject"];
+         "pager", "mobile", "ipPhone", "otherTelephone", "comment", "ou", "name", "adminCount", "isDeleted", "isCriticalSystemObject", "userAccountControl"];
 
     static readonly string[] GroupAttributes =
         ["objectClass", "sAMAccountName", "distinguishedName", "displayName", "mail", "description",
-         "groupType", "adminCount", "managedBy", "member", "msDS-MembersForAzureADGroup"];
-
-    public async IAsyncEnumerable<DirectoryUser> ListUsersAsync(string? baseDn = null, [System.Runtime.CompilerServices.EnumeratorCancellation] CancellationToken ct = default)
-    {
-        // Resolves the default naming context through a fresh rootDSE read whenever no base DN is
-        // given.
-        var dn = baseDn ?? (await GetRootDseAsync(ct)).DefaultNamingContext;
-        await foreach (var e in PagedSearchAsync(dn, "(objectClass=user)", SearchScope.Subtree, UserAttributes, ct))
-        {
-            if (BuildUser(e) is { } u) yield return u;
-        }
-    }
+         "groupType", "adminCount", "managedBy", "member", "memberOf", "msDS-MembersForAzureADGroup"];
 
     public async IAsyncEnumerable<DirectoryObject> ListContainersAsync(string? baseDn = null, [System.Runtime.CompilerServices.EnumeratorCancellation] CancellationToken ct = default)
     {
         var dn = baseDn ?? (await GetRootDseAsync(ct)).DefaultNamingContext;
         await foreach (var e in PagedSearchAsync(dn, ContainerFilter, SearchScope.Subtree, ObjectAttributes, ct))
         {
-            yield return ToObject(e);
+            yield return MapObject(e);
         }
     }
 
     public async IAsyncEnumerable<DirectoryObject> ListChildrenAsync(string parentDn, [System.Runtime.CompilerServices.EnumeratorCancellation] CancellationToken ct = default)
     {
         await using var stream = PagedSearchAsync(parentDn, "(objectClass=*)", SearchScope.OneLevel, ObjectAttributes, ct).GetAsyncEnumerator(ct);
-        var lowered = Lower(parentDn);
+        var lowered = parentDn.ToLowerInvariant();
         while (await stream.MoveNextAsync())
         {
             var e = stream.Current;
             // A one-level search can return the base entry itself; comparing lowered DNs drops it
             // so the parent is never listed as its own child.
-            if (Lower(e.DistinguishedName) != lowered) yield return ToObject(e);
+            if (e.DistinguishedName.ToLowerInvariant() != lowered) yield return MapObject(e);
         }
-    }
-
-    public async IAsyncEnumerable<DirectoryObject> SearchAsync(string query, [System.Runtime.CompilerServices.EnumeratorCancellation] CancellationToken ct = default)
-    {
-        var root = await GetRootDseAsync(ct);
-        var q = EscapeFilter(query);
-        // The same escaped term is tried against anr and the other naming attributes; wildcards in
-        // the query are escaped, so they match literally.
-        var filter = $"(&(objectClass=*)(|(anr={q})(displayName={q})(userPrincipalName={q})(mail={q})(dNSHostName={q})(name={q})))";
-        await foreach (var e in PagedSearchAsync(root.DefaultNamingContext, filter, SearchScope.Subtree, ObjectAttributes, ct))
-            yield return ToObject(e);
     }
 
     public async Task<IReadOnlyList<DirectoryObject>> GetMemberOfAsync(string dn, CancellationToken ct = default)
@@ -132,43 +110,9 @@ public sealed partial class LdapOnPremDirectory : IOnPremDirectory, IOnPremDirec
     const int GroupTypeSecurity = unchecked((int)0x80000000);
     const int GroupTypeGlobal = 0x00000002, GroupTypeDomainLocal = 0x00000004, GroupTypeUniversal = 0x00000008;
 
-    public async Task<GroupDetail?> GetGroupAsync(string dn, CancellationToken ct = default)
-    {
-        var e = await ReadAsync(dn, GroupAttributes, ct);
-        if (e == null) return null;
-
-        var type = int.TryParse(Str(e, "groupType"), out var gt) ? gt : 0;
-        var category = (type & GroupTypeSecurity) != 0 ? GroupCategory.Security : GroupCategory.Distribution;
-        // Universal is tested first, then Global, then DomainLocal; a value with no scope bit set
-        // falls back to Global.
-        var scope = (type & GroupTypeUniversal) != 0 ? GroupScope.Universal
-            : (type & GroupTypeGlobal) != 0 ? GroupScope.Global
-            : (type & GroupTypeDomainLocal) != 0 ? GroupScope.DomainLocal
-            : GroupScope.Global;
-
-        var managedBy = Str(e, "managedBy");
-        // Example: managedBy "CN=Ann,OU=Staff,DC=x" gives the label "OU=Staff", taken from the RDN
-        // of the parent rather than the manager's own RDN, as returned by DnUtil.Rdn.
-        var managerLabel = managedBy == null ? null : DnUtil.Rdn(DnUtil.Parent(managedBy));
-        var members = await ResolveAsync(Strs(e, "member"), ct);
-        // True only when the attribute has at least one value; a null list compares false.
-        var synced = Strs(e, "msDS-MembersForAzureADGroup")?.Count > 0;
-
-        return new GroupDetail
-        {
-            Object = ToObject(e),
-            Category = category,
-            Scope = scope,
-            ManagedBy = managedBy,
-            ManagedByLabel = managerLabel,
-            Members = members,
-            CloudSynced = synced,
-        };
-    }
-
     async Task<SearchResultEntry?> ReadAsync(string dn, string[] attributes, CancellationToken ct) => await Task.Run(() =>
     {
-        using var conn = Connect(useGc: false);
+        using var conn = Connect(true);
         var req = new SearchRequest(dn, "(objectClass=*)", SearchScope.Base, attributes);
         var resp = (SearchResponse)conn.SendRequest(req);
         return resp.Entries.Count == 0 ? null : resp.Entries[0];
@@ -182,7 +126,7 @@ public sealed partial class LdapOnPremDirectory : IOnPremDirectory, IOnPremDirec
         var filter = "(|" + string.Concat(dns.Select(d => $"(distinguishedName={EscapeFilter(d)})")) + ")";
         var root = (await GetRootDseAsync(ct)).DefaultNamingContext;
         var list = new List<DirectoryObject>();
-        await foreach (var e in PagedSearchAsync(root, filter, SearchScope.Subtree, ObjectAttributes, ct)) list.Add(ToObject(e));
+        await foreach (var e in PagedSearchAsync(root, filter, SearchScope.Subtree, ObjectAttributes, ct)) list.Add(MapObject(e));
         return list;
     }
 
@@ -192,27 +136,6 @@ public sealed partial class LdapOnPremDirectory : IOnPremDirectory, IOnPremDirec
     /// </summary>
     static string EscapeFilter(string s) => s
         .Replace("\\", "\\5c").Replace("*", "\\2a").Replace("(", "\\28").Replace(")", "\\29").Replace("\0", "\\00");
-
-    public async Task<string?> GetNetBiosNameAsync(CancellationToken ct = default)
-    {
-        var root = await GetRootDseAsync(ct);
-        var partitions = $"CN=Partitions,{root.ConfigurationNamingContext}";
-        // The nETBIOSName lives on the crossRef whose nCName is the default naming context, under
-        // CN=Partitions in the configuration context.
-        var filter = $"(&(objectClass=crossRef)(nCName={EscapeFilter(root.DefaultNamingContext)}))";
-        await foreach (var e in PagedSearchAsync(partitions, filter, SearchScope.OneLevel, ["nETBIOSName"], ct))
-        {
-            var name = Str(e, "nETBIOSName");
-            if (name != null) return name;
-        }
-        return null;
-    }
-
-    public async IAsyncEnumerable<DirectoryObject> ListSubtreeAsync(string baseDn, [System.Runtime.CompilerServices.EnumeratorCancellation] CancellationToken ct = default)
-    {
-        // Despite the name, this uses a one-level scope and so returns direct children only.
-        await foreach (var e in PagedSearchAsync(baseDn, "(objectClass=*)", SearchScope.OneLevel, ObjectAttributes, ct)) yield return ToObject(e);
-    }
 
     public async Task<IReadOnlyList<AttributeValue>?> GetAttributesAsync(string dn, CancellationToken ct = default)
     {
@@ -268,7 +191,7 @@ public sealed partial class LdapOnPremDirectory : IOnPremDirectory, IOnPremDirec
                 Str(e, "name") ?? DnUtil.Rdn(e.DistinguishedName),
                 Str(e, "flatName"), Str(e, "trustPartner"),
                 (TrustDirection)Math.Clamp(dir, 0, 3),
-                ttype switch { 1 => TrustType.Downlevel, 2 => TrustType.Uplevel, 3 => TrustType.Mit, 4 => TrustType.Dce, 5 => TrustType.TrustTypeAad, _ => TrustType.Unknown },
+                ttype switch { 1 => TrustType.Downlevel, 2 => TrustType.Uplevel, 3 => TrustType.Mit, 4 => TrustType.Dce, 5 => TrustType.AzureAd, _ => TrustType.Unknown },
                 (attrs & 8) != 0, (attrs & 1) == 0,
                 (attrs & 16) != 0, (attrs & 4) != 0,
                 ParseGeneralizedTime(Str(e, "whenChanged")), e.DistinguishedName));
@@ -303,57 +226,6 @@ public sealed partial class LdapOnPremDirectory : IOnPremDirectory, IOnPremDirec
         return e == null ? Array.Empty<GpLink>() : GpLinkParser.Parse(Str(e, "gPLink"));
     }
 
-    public async Task<IReadOnlyList<GpLinkTarget>> GetGpoLinkTargetsAsync(Guid gpoId, CancellationToken ct = default) => await Task.Run(() =>
-    {
-        using var conn = Connect(useGc: false);
-        var req = new SearchRequest(null, "(objectClass=*)", SearchScope.Base, "rootDomainNamingContext");
-        var rootResp = (SearchResponse)conn.SendRequest(req);
-        // Entries[0] is read without a count check, unlike GetRootDseAsync.
-        var rootNc = Str(rootResp.Entries[0], "rootDomainNamingContext");
-        if (rootNc == null) return (IReadOnlyList<GpLinkTarget>)Array.Empty<GpLinkTarget>();
-        // The substring filter uses the unbraced "D" form of the GUID, so it matches links however
-        // they are braced; the exact match is done after GpLinkParser.Parse.
-        var sreq = new SearchRequest(rootNc, $"(&(objectClass=*)(gPLink=*{gpoId:D}*))", SearchScope.Subtree, "distinguishedName", "objectClass", "gPLink");
-        var sc = new PageResultRequestControl(500) { IsCritical = false };
-        // DomainScope keeps the server from chasing referrals out of the root domain naming
-        // context during the paged search.
-        var gscOut = new SearchOptionsControl(SearchOption.DomainScope);
-        sreq.Controls.Add(sc); sreq.Controls.Add(gscOut);
-        try
-        {
-            var list = new List<GpLinkTarget>();
-            while (true)
-            {
-                var resp = (SearchResponse)conn.SendRequest(sreq);
-                foreach (SearchResultEntry entry in resp.Entries)
-                {
-                    var attr = entry.Attributes["gPLink"]?.GetValues(typeof(string)).Cast<string>().FirstOrDefault();
-                    if (attr == null) continue;
-                    // The cheap text check uses the braced GUID form before the full parse, so
-                    // entries whose gPLink only matched the substring filter are skipped without
-                    // parsing.
-                    if (!attr.Contains(gpoId.ToString("B"), StringComparison.OrdinalIgnoreCase)) continue;
-                    foreach (var link in GpLinkParser.Parse(attr))
-                        if (link.TargetId == gpoId)
-                        {
-                            var cls = entry.Attributes["objectClass"]?.GetValues(typeof(string)).Cast<string>().ToList();
-                            var isDomain = cls?.Any(c => c.Equals("domainDNS", StringComparison.OrdinalIgnoreCase)) == true;
-                            // Flags the target when it is a domainDNS object whose second RDN is
-                            // an OU; Split(',')[1] assumes at least one comma in the DN.
-                            list.Add(new GpLinkTarget(entry.DistinguishedName, isDomain && entry.DistinguishedName.StartsWith("DC=") && entry.DistinguishedName.Split(',')[1].StartsWith("OU="), link.Order, link.Enabled, link.Enforced));
-                        }
-                }
-                // Continues only while the server returns a non-critical page control with a
-                // non-empty cookie; a missing control or empty cookie means the last page was
-                // read, so the loop always ends.
-                if (resp.Controls.OfType<PageResultResponseControl>().FirstOrDefault() is not { IsCritical: false, Cookie.Length: > 0 } pc) break;
-                sc.Cookie = pc.Cookie;
-            }
-            return (IReadOnlyList<GpLinkTarget>)list;
-        }
-        catch (DirectoryOperationException) { return Array.Empty<GpLinkTarget>(); }
-    }, ct);
-
     public async Task<IReadOnlyList<DnsZoneInfo>> ListDnsZonesAsync(CancellationToken ct = default)
     {
         var root = await GetRootDseAsync(ct);
@@ -387,29 +259,12 @@ public sealed partial class LdapOnPremDirectory : IOnPremDirectory, IOnPremDirec
                 await foreach (var _ in PagedSearchAsync(e.DistinguishedName, "(objectClass=dnsNode)", SearchScope.OneLevel, ["dc"], ct)) { count++; }
                 list.Add(new DnsZoneInfo(name, e.DistinguishedName, partition,
                     IsReverse: name.EndsWith(".in-addr.arpa", StringComparison.OrdinalIgnoreCase) || name.EndsWith(".ip6.arpa", StringComparison.OrdinalIgnoreCase),
-                    NodeCount: count));
+                    RecordCount: count));
             }
         }
         // Forward zones come first, because false sorts before true, then each group is ordered by
         // name.
         return list.OrderBy(z => z.IsReverse).ThenBy(z => z.Name).ToList();
-    }
-
-    public async IAsyncEnumerable<DnsRecordInfo> ListDnsRecordsAsync(string zoneDn, [System.Runtime.CompilerServices.EnumeratorCancellation] CancellationToken ct = default)
-    {
-        await foreach (var e in PagedSearchAsync(zoneDn, "(objectClass=dnsNode)", SearchScope.OneLevel, ["dc", "name", "dnsRecord", "dNSTombstoned"], ct))
-        {
-            var label = Str(e, "dc") ?? Str(e, "name") ?? DnUtil.Rdn(e.DistinguishedName);
-            // Nodes labelled "@" are marked tombstoned as well as those with a non-zero
-            // dNSTombstoned.
-            bool tomb = (int.TryParse(Str(e, "dNSTombstoned"), out var t) ? t : 0) != 0 || label == "@";
-            // Indexing the attribute collection assumes every dnsNode returned carries dnsRecord.
-            var dnsRecords = e.Attributes["dnsRecord"];
-            var raw = new List<byte[]>();
-            for (int i = 0; i < dnsRecords.Count; i++) if (dnsRecords[i] is byte[] b) raw.Add(b);
-            foreach (var rec in Hosting.DnsRecordCodec.Decode(raw))
-                yield return new DnsRecordInfo(label, rec.Type.ToString(), rec.Ttl, Hosting.DnsRecordCodec.RenderData(rec), tomb);
-        }
     }
 
     static string DnToDns(string dn) =>
