@@ -206,7 +206,7 @@ public class Program
             .Configure<SettingsStore>((o, st) =>
             {
                 var tenant = st.Current.Tenants.FirstOrDefault();
-                o.Authority = $"https://login.microsoftonline.com/{tenant?.TenantId ?? "common"}/v2.0";
+                o.Authority = $"{builder.Configuration["Directory:Cloud:LoginBaseUrl"] ?? GraphOptions.DefaultLoginBaseUrl}/{tenant?.TenantId ?? "common"}/v2.0";
                 o.ClientId = tenant?.ClientId ?? "unconfigured";
             });
 

@@ -118,6 +118,9 @@ public sealed class DirectoryHub
             TenantId = t.TenantId, ClientId = t.ClientId,
             CertificatePemPath = Expand(t.CertificatePemPath), CertificateKeyPath = Expand(t.CertificateKeyPath),
             CertificateThumbprint = t.CertificateThumbprint,
+            // Without these settings the public Graph and sign-in hosts stay.
+            GraphBaseUrl = _config["Directory:Cloud:GraphBaseUrl"] ?? GraphOptions.DefaultGraphBaseUrl,
+            LoginBaseUrl = _config["Directory:Cloud:LoginBaseUrl"] ?? GraphOptions.DefaultLoginBaseUrl,
         };
         var client = _http.CreateClient("graph");
         return new GraphCloudDirectory(opts, client, new ClientCertificateTokenProvider(opts, client));
