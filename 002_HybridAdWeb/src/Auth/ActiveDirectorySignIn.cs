@@ -29,20 +29,26 @@ public sealed class ActiveDirectorySignIn(SettingsStore settings)
         string? error = null;
         foreach (var d in settings.Current.Directories.Where(d => !d.IsDemo && !string.Equals(d.Host, "demo", StringComparison.OrdinalIgnoreCase)))
         {
-            var dir = new LdapOnPremDirectory(new LdapOptions
+            LdapOnPremDirectory Connect(string? user, string? pw) => new(new LdapOptions
             {
                 Host = d.Host, Port = d.Port, UseSsl = d.UseSsl, ValidateCertificate = d.ValidateCertificate,
                 PinnedThumbprintSha256 = d.PinnedThumbprintSha256,
                 TrustedCertificatesDirectory = d.TrustedCertificatesDirectory,
-                BaseDn = d.BaseDn, BindUser = username, BindPassword = password,
+                BaseDn = d.BaseDn, BindUser = user, BindPassword = pw,
             });
             try
             {
+                // A directory does not take a bare sAMAccountName as a bind name, but it takes the
+                // account's implicit UPN, name@domain, with the domain read from the anonymous rootDSE.
+                var bindName = username.Contains('\\') || username.Contains('@') ? username
+                    : username + "@" + string.Join('.', (await Connect(null, null).GetRootDseAsync(ct)).DefaultNamingContext
+                        .Split(',').Select(p => p.Trim()).Where(p => p.StartsWith("DC=", StringComparison.OrdinalIgnoreCase)).Select(p => p[3..]));
+                var dir = Connect(bindName, password);
                 // The typed name may be DOMAIN\sam, a UPN or a bare sAMAccountName.
                 var sam = username.Contains('\\') ? username[(username.IndexOf('\\') + 1)..] : username;
                 var user = await dir.ListUsersAsync(d.BaseDn, ct).FirstOrDefaultAsync(u =>
                     string.Equals(u.SamAccountName, sam, StringComparison.OrdinalIgnoreCase)
-                    || string.Equals(u.UserPrincipalName, username, StringComparison.OrdinalIgnoreCase), ct);
+                    || string.Equals(u.UserPrincipalName, bindName, StringComparison.OrdinalIgnoreCase), ct);
                 if (user is null) { error = "The account was not found in the directory."; continue; }
 
                 var groups = await dir.GetMemberOfAsync(user.DistinguishedName, ct);
