@@ -21,7 +21,7 @@ public sealed partial class LdapOnPremDirectory : IOnPremDirectory, IOnPremDirec
         if (lower is "objectguid" or "ms-ds-consistencyguid" or "msds-consistencyguid")
             return (raw.Select(b => b.Length == 16 ? new Guid(b).ToString() : Convert.ToHexString(b)).ToList(), "GUID", true);
         if (lower is "objectsid" or "sidhistory" or "tokengroups")
-            return (raw.Select(b => { try { return new System.Security.Principal.SecurityIdentifier(b, 0).Value; } catch { return Convert.ToHexString(b); } }).ToList(), "SID", true);
+            return (raw.Select(b => { try { return Sid.Read(b, out _); } catch { return Convert.ToHexString(b); } }).ToList(), "SID", true);
         if (lower is "ntsecuritydescriptor" or "dnsrecord" or "jpegphoto" or "userparameters" or "thumbnailphoto" or "usercertificate" or "logonhours")
             return (raw.Select(b => $"<{b.Length} bytes> {Convert.ToHexString(b.AsSpan(0, Math.Min(24, b.Length)))}{(b.Length > 24 ? "…" : "")}").ToList(), "Octet String", true);
         if (lower is "lastlogon" or "lastlogontimestamp" or "pwdlastset" or "lastlogoff" or "accountexpires" or "badpasswordtime" or "lockouttime")

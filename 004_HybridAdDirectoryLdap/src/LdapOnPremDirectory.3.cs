@@ -185,7 +185,7 @@ public sealed partial class LdapOnPremDirectory : IOnPremDirectory, IOnPremDirec
             {
                 await Send(conn, new ModifyRequest(groupDn, DirectoryAttributeOperation.Add, "member", memberDn), ct);
             }
-            catch (DirectoryWriteException ex) when (ex.Code == "exists")
+            catch (DirectoryOperationException ex) when (Translate(ex, "add member").Code == "exists")
             {
                 return new WriteResult(groupDn, null, Array.Empty<string>());
             }
@@ -239,7 +239,7 @@ public sealed partial class LdapOnPremDirectory : IOnPremDirectory, IOnPremDirec
             {
                 await Send(conn, request, ct);
             }
-            catch (DirectoryWriteException ex) when (ex.Code == "nonleaf")
+            catch (DirectoryOperationException ex) when (ex.Response?.ResultCode == ResultCode.NotAllowedOnNonLeaf)
             {
                 // The message is replaced with one that asks for confirmation. The "nonleaf" code
                 // is kept so callers can retry with subtree set.
@@ -277,7 +277,7 @@ public sealed partial class LdapOnPremDirectory : IOnPremDirectory, IOnPremDirec
             {
                 await Send(conn, pw, ct);
             }
-            catch (DirectoryWriteException ex)
+            catch (DirectoryOperationException raw) when (Translate(raw, "set the password") is var ex)
             {
                 // The policy rejected the password, so remove what we added.
                 await TryDelete(conn, dn);

@@ -175,8 +175,13 @@ public sealed partial class LdapOnPremDirectory : IOnPremDirectory, IOnPremDirec
         LdapConnection conn, string dn, string[] attrs, CancellationToken ct)
     {
         var req = new SearchRequest(dn, "(objectClass=*)", SearchScope.Base, attrs);
-        var res = await Task.Run(() => (SearchResponse)conn.SendRequest(req), ct);
-        return res.Entries.Count == 0 ? null : res.Entries[0];
+        // A base search for a DN that is not there fails rather than returning no entry.
+        try
+        {
+            var res = await Task.Run(() => (SearchResponse)conn.SendRequest(req), ct);
+            return res.Entries.Count == 0 ? null : res.Entries[0];
+        }
+        catch (DirectoryOperationException ex) when (ex.Response?.ResultCode == ResultCode.NoSuchObject) { return null; }
     }
 
     /// <summary>

@@ -94,7 +94,7 @@ public sealed partial class LdapOnPremDirectory : IOnPremDirectory, IOnPremDirec
         return targets;
     }
 
-    public async Task<WriteResult> DeleteGpoAsync(string gpoDn, CancellationToken ct = default)
+    public Task<WriteResult> DeleteGpoAsync(string gpoDn, CancellationToken ct = default) => Run(async () =>
     {
         var root = await GetRootDseAsync(ct);
 
@@ -144,5 +144,5 @@ public sealed partial class LdapOnPremDirectory : IOnPremDirectory, IOnPremDirec
         // Each rewritten entry is reported as "gPLink:" followed by its DN.
         return new WriteResult(gpoDn, null,
             scrubbed.Select(s => $"gPLink:{s.Dn}").ToList());
-    }
+    }, gpoDn, "delete GPO");
 }

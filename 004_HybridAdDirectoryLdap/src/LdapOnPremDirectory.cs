@@ -151,7 +151,7 @@ public sealed partial class LdapOnPremDirectory : IOnPremDirectory, IOnPremDirec
             // For non-binary attributes each value is kept as UTF-8 text when it is readable and
             // as hex otherwise.
             List<string>? hex = isBinary ? null : raw.Select(b => IsText(b) ? System.Text.Encoding.UTF8.GetString(b) : Convert.ToHexString(b)).ToList();
-            list.Add(new AttributeValue(name, values, single, isBinary, hex));
+            list.Add(new AttributeValue(e.Attributes[name].Name, values, single, isBinary, hex));
         }
         return list.OrderBy(a => a.Name, StringComparer.OrdinalIgnoreCase).ToList();
     }

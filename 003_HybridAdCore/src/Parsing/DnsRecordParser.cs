@@ -56,7 +56,8 @@ public static class DnsRecordParser
     {
         used = 0;
         if (d.Length < 2) return "";
-        // The first byte counts the name's bytes after itself, the second the labels.
+        // The first byte counts the label bytes with the closing zero (as AD writes it), the second
+        // the labels.
         int h = d[0], count = d[1];
         int p = 2;
         var labels = new List<string>();
@@ -67,9 +68,9 @@ public static class DnsRecordParser
             labels.Add(Encoding.ASCII.GetString(d.Slice(p, Math.Min(l, d.Length - p))));
             p += l;
         }
-        // The name occupies the length byte plus the length it declares, which lets SOA find its
-        // second name.
-        used = Math.Min(1 + h, d.Length);
+        // The name occupies the two count bytes plus the length the first declares, which lets SOA
+        // find its second name.
+        used = Math.Min(2 + h, d.Length);
         return labels.Count == 0 ? "." : string.Join('.', labels) + ".";
     }
 
@@ -80,8 +81,8 @@ public static class DnsRecordParser
         var body = new List<byte>();
         foreach (var lbl in labels) { var b = Encoding.ASCII.GetBytes(lbl); body.Add((byte)b.Length); body.AddRange(b); }
         body.Add(0);
-        // Includes the label-count byte, e.g. "a.b." gives body 1+1+1+1+1 = 5 bytes and total 6.
-        var h = (byte)(1 + body.Count);
+        // The label bytes with the closing zero, as AD counts them: "a.b." gives 1+1+1+1+1 = 5.
+        var h = (byte)body.Count;
         var c = (byte)labels.Length;
         return [h, c, .. body];
     }
