@@ -73,6 +73,7 @@ public DemoOnPremDirectory(string seedUsersJsonPath)
         {
             [ZoneDn] = 157,
             [RevZoneDn] = 42,
+            ["DC=_msdcs.contoso.com,CN=MicrosoftDNS,DC=ForestDnsZones,DC=contoso,DC=com"] = 12,
         };
         _sds = new(StringComparer.OrdinalIgnoreCase);
         _certs = new(StringComparer.OrdinalIgnoreCase);
@@ -802,7 +803,7 @@ public DemoOnPremDirectory(string seedUsersJsonPath)
             var ui = _users.FindIndex(x => x.DistinguishedName.Equals(dn, StringComparison.OrdinalIgnoreCase));
             foreach (var c in changes)
             {
-                var v = c.Op == ChangeOp.Clear || c.Values.Count == 0 ? null : c.Values[0];
+                var v = c.Op is ChangeOp.Clear or ChangeOp.Remove || c.Values.Count == 0 ? null : c.Values[0];
                 switch (c.Name.ToLowerInvariant())
                 {
                     case "description":
@@ -889,7 +890,7 @@ public DemoOnPremDirectory(string seedUsersJsonPath)
             var parent = Obj(newParentDn);
             if (parent is null || !parent.IsContainer)
                 throw new DirectoryWriteException("The target is not a container.", "notfound");
-            var newDn = $"{dn[..dn.IndexOf(',')]},{newParentDn}";
+            var newDn = $"{dn[..^(DnUtil.Parent(dn).Length + 1)]},{newParentDn}";
             if (Obj(newDn) is not null)
                 throw new DirectoryWriteException("An object with that name already exists in this container.", "exists");
             Rebase(dn, newDn);
@@ -944,7 +945,7 @@ public DemoOnPremDirectory(string seedUsersJsonPath)
                 throw new DirectoryWriteException("An object with that name already exists in this container.", "exists");
             if (_users.Any(x => string.Equals(x.SamAccountName, u.SamAccountName, StringComparison.OrdinalIgnoreCase)))
                 throw new DirectoryWriteException("That pre-Windows 2000 logon name is already in use.", "exists");
-            if (u.Password.Length < 8 || !u.Password.Any(char.IsDigit) || !u.Password.Any(char.IsUpper))
+            if (u.Password is null || u.Password.Length < 8 || !u.Password.Any(char.IsDigit) || !u.Password.Any(char.IsUpper))
                 throw new DirectoryWriteException("The user was not created because the password was rejected: it does not meet the domain's requirements.", "password");
             var guid = Guid.NewGuid();
             _users.Add(new()
