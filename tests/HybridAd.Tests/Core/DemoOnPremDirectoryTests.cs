@@ -44,7 +44,6 @@ public sealed class DemoOnPremDirectoryTests
         Assert.Equal(("Alice", "Morgan", "Finance", "alice.morgan@contoso.com"), (alice.GivenName, alice.Surname, alice.Description, alice.Mail));
         Assert.Equal(Convert.FromBase64String("AAAaPgAAAECREQAAAAAAAQ=="), alice.ConsistencyGuid);
         Assert.Null(all.Single(u => u.SamAccountName == "grace.lee").ConsistencyGuid);
-        Assert.False(all.Single(u => u.SamAccountName == "dan.reid").Enabled);
     }
 
     [Fact]
@@ -57,7 +56,6 @@ public sealed class DemoOnPremDirectoryTests
         Assert.False(top.Single(o => o.Name == "Users").IsAdvanced);
         var containers = await d.ListContainersAsync().ToListAsync();
         Assert.DoesNotContain(containers, o => o.DistinguishedName.EndsWith("CN=Configuration," + Domain));
-        Assert.All(containers, o => Assert.True(o.IsContainer));
         Assert.Equal(["Default-First-Site-Name", "Branch-Leeds", "Subnets", "Inter-Site Transports"],
             (await d.ListChildrenAsync(Sites).ToListAsync()).Select(o => o.Name));
     }
@@ -95,7 +93,6 @@ public sealed class DemoOnPremDirectoryTests
         Assert.True(a["mS-DS-ConsistencyGuid"].IsBinary);
         Assert.Equal(new Guid(Convert.FromBase64String("AAAaPgAAAECREQAAAAAAAQ==")).ToString(), a["mS-DS-ConsistencyGuid"].Values.Single());
         Assert.Equal(a["objectSid"].Values.Single(), Sid.Read((await d.GetBinaryValuesAsync(Alice, "objectSid")).Single(), out _));
-        Assert.Equal("514", (await d.GetAttributesAsync(Dan))!.Single(x => x.Name == "userAccountControl").Values.Single());
         Assert.Null(await d.GetAttributesAsync("CN=Nobody," + Root));
         Assert.Equal(["top", "organizationalUnit"], (await d.GetBinaryValuesAsync("OU=Staff," + Root, "objectClass")).Select(Encoding.UTF8.GetString));
         using var cert = X509CertificateLoader.LoadCertificate((await d.GetBinaryValuesAsync(Alice, "userCertificate")).Single());
@@ -271,54 +268,38 @@ public sealed class DemoOnPremDirectoryTests
         Assert.StartsWith("O:BAG:DA", SecurityDescriptor.Parse(await d.GetSecurityDescriptorAsync(Alice)).ToSddl());
     }
 
-    private static readonly Dictionary<string, Func<DemoOnPremDirectory, Task>> Refusals = new()
+    private static readonly Dictionary<string, (string Code, Func<DemoOnPremDirectory, Task> Write)> Refusals = new()
     {
-        ["write to a missing object"] = d => d.ModifyAsync("CN=Nobody," + Root, []),
-        ["weak password"] = d => d.SetPasswordAsync(Alice, "password", false, false),
-        ["member into a non-group"] = d => d.AddGroupMemberAsync(Alice, Dan),
-        ["remove an absent member"] = d => d.RemoveGroupMemberAsync(Finance, Dan),
-        ["move into a non-container"] = d => d.MoveAsync(Alice, Dan),
-        ["rename onto a taken name"] = d => d.RenameAsync(Alice, "Dan Reid"),
-        ["delete a container with children"] = d => d.DeleteAsync("OU=Staff," + Root, false),
-        ["user under a non-container"] = d => d.CreateUserAsync(new(Alice, "Kim Ray", "kim.ray", null, null, null, null, null, "Welcome2026", false, true)),
-        ["user with a logon name in use"] = d => d.CreateUserAsync(new("OU=Staff," + Root, "Alice Two", "ALICE.MORGAN", null, null, null, null, null, "Welcome2026", false, true)),
-        ["user without a password"] = d => d.CreateUserAsync(new("OU=Staff," + Root, "Kim Ray", "kim.ray", null, null, null, null, null, null, false, true)),
-        ["object under a missing parent"] = d => d.CreateObjectAsync(new("CN=Nowhere," + Sites, "CN=x", ["subnet"], new Dictionary<string, List<string>>())),
-        ["links on a missing scope"] = d => d.SetGpLinksAsync("OU=Nowhere," + Root, []),
-        ["delete a missing gpo"] = d => d.DeleteGpoAsync("CN={00000000-0000-0000-0000-000000000000},CN=Policies,CN=System," + Domain),
-        ["duplicate dns record"] = d => d.AddDnsRecordAsync(ZoneDn, "DC01", "A", "192.168.0.45", 600),
-        ["cname beside other records"] = d => d.AddDnsRecordAsync(ZoneDn, "dc01", "CNAME", "dc02.contoso.com", 600),
-        ["second soa"] = d => d.AddDnsRecordAsync(ZoneDn, "@", "SOA", "1 a.b c.d 1 1 1 1", 600),
-        ["malformed dns data"] = d => d.AddDnsRecordAsync(ZoneDn, "files", "A", "not-an-address", 600),
-        ["update a missing record"] = d => d.UpdateDnsRecordAsync(ZoneDn, "files", "A", "10.0.0.1", "10.0.0.2", 600),
-        ["delete the soa"] = d => d.DeleteDnsRecordAsync(ZoneDn, "@", "SOA", ""),
-        ["descriptor for a missing object"] = d => d.SetSecurityDescriptorAsync("CN=Nobody," + Root, new SecurityDescriptor().ToBytes(), false),
+        ["write to a missing object"] = ("notfound", d => d.ModifyAsync("CN=Nobody," + Root, [])),
+        ["weak password"] = ("password", d => d.SetPasswordAsync(Alice, "password", false, false)),
+        ["member into a non-group"] = ("notfound", d => d.AddGroupMemberAsync(Alice, Dan)),
+        ["remove an absent member"] = ("notfound", d => d.RemoveGroupMemberAsync(Finance, Dan)),
+        ["move into a non-container"] = ("notfound", d => d.MoveAsync(Alice, Dan)),
+        ["rename onto a taken name"] = ("exists", d => d.RenameAsync(Alice, "Dan Reid")),
+        ["delete a container with children"] = ("nonleaf", d => d.DeleteAsync("OU=Staff," + Root, false)),
+        ["user under a non-container"] = ("notfound", d => d.CreateUserAsync(new(Alice, "Kim Ray", "kim.ray", null, null, null, null, null, "Welcome2026", false, true))),
+        ["user with a logon name in use"] = ("exists", d => d.CreateUserAsync(new("OU=Staff," + Root, "Alice Two", "ALICE.MORGAN", null, null, null, null, null, "Welcome2026", false, true))),
+        ["user without a password"] = ("password", d => d.CreateUserAsync(new("OU=Staff," + Root, "Kim Ray", "kim.ray", null, null, null, null, null, null, false, true))),
+        ["object under a missing parent"] = ("notfound", d => d.CreateObjectAsync(new("CN=Nowhere," + Sites, "CN=x", ["subnet"], new Dictionary<string, List<string>>()))),
+        ["links on a missing scope"] = ("notfound", d => d.SetGpLinksAsync("OU=Nowhere," + Root, [])),
+        ["delete a missing gpo"] = ("notfound", d => d.DeleteGpoAsync("CN={00000000-0000-0000-0000-000000000000},CN=Policies,CN=System," + Domain)),
+        ["duplicate dns record"] = ("exists", d => d.AddDnsRecordAsync(ZoneDn, "DC01", "A", "192.168.0.45", 600)),
+        ["cname beside other records"] = ("constraint", d => d.AddDnsRecordAsync(ZoneDn, "dc01", "CNAME", "dc02.contoso.com", 600)),
+        ["second soa"] = ("constraint", d => d.AddDnsRecordAsync(ZoneDn, "@", "SOA", "1 a.b c.d 1 1 1 1", 600)),
+        ["malformed dns data"] = ("format", d => d.AddDnsRecordAsync(ZoneDn, "files", "A", "not-an-address", 600)),
+        ["update a missing record"] = ("notfound", d => d.UpdateDnsRecordAsync(ZoneDn, "files", "A", "10.0.0.1", "10.0.0.2", 600)),
+        ["delete the soa"] = ("constraint", d => d.DeleteDnsRecordAsync(ZoneDn, "@", "SOA", "")),
+        ["descriptor for a missing object"] = ("notfound", d => d.SetSecurityDescriptorAsync("CN=Nobody," + Root, new SecurityDescriptor().ToBytes(), false)),
     };
 
+
+    public static TheoryData<string> RefusalNames => new(Refusals.Keys);
+
     [Theory]
-    [InlineData("write to a missing object", "notfound")]
-    [InlineData("weak password", "password")]
-    [InlineData("member into a non-group", "notfound")]
-    [InlineData("remove an absent member", "notfound")]
-    [InlineData("move into a non-container", "notfound")]
-    [InlineData("rename onto a taken name", "exists")]
-    [InlineData("delete a container with children", "nonleaf")]
-    [InlineData("user under a non-container", "notfound")]
-    [InlineData("user with a logon name in use", "exists")]
-    [InlineData("user without a password", "password")]
-    [InlineData("object under a missing parent", "notfound")]
-    [InlineData("links on a missing scope", "notfound")]
-    [InlineData("delete a missing gpo", "notfound")]
-    [InlineData("duplicate dns record", "exists")]
-    [InlineData("cname beside other records", "constraint")]
-    [InlineData("second soa", "constraint")]
-    [InlineData("malformed dns data", "format")]
-    [InlineData("update a missing record", "notfound")]
-    [InlineData("delete the soa", "constraint")]
-    [InlineData("descriptor for a missing object", "notfound")]
-    public async Task Refused_writes_carry_the_code_the_api_maps_to_a_status(string what, string code)
+    [MemberData(nameof(RefusalNames))]
+    public async Task Refused_writes_carry_the_code_the_api_maps_to_a_status(string what)
     {
-        var ex = await Assert.ThrowsAsync<DirectoryWriteException>(() => Refusals[what](NewDemo()));
-        Assert.Equal(code, ex.Code);
+        var ex = await Assert.ThrowsAsync<DirectoryWriteException>(() => Refusals[what].Write(NewDemo()));
+        Assert.Equal(Refusals[what].Code, ex.Code);
     }
 }

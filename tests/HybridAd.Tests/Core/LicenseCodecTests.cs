@@ -29,10 +29,9 @@ public sealed class LicenseCodecTests : IDisposable
         var signed = Key(expires: Now.AddDays(365)) with { Domains = 3, InstallationId = "inst-1" };
         var back = LicenseCodec.Verify(LicenseCodec.Sign(signed, _key), _key, out var reason);
         Assert.Equal("", reason);
-        Assert.Equal((signed.Id, signed.Domains, signed.Tenants, signed.Seats, signed.ExpiresAt, signed.InstallationId, (string?)null),
-            (back!.Id, back.Domains, back.Tenants, back.Seats, back.ExpiresAt, back.InstallationId, back.DomainSid));
-        Assert.Equal(["writes"], back.Features);
-        Assert.Equal(["dns"], back.Tools!);
+        // Lists compare by reference in a record, so they are checked apart.
+        Assert.Equal(signed, back! with { Features = signed.Features, Tools = signed.Tools });
+        Assert.Equal(["writes", "dns"], back.Features.Concat(back.Tools!));
     }
 
     [Theory]

@@ -86,16 +86,10 @@ public sealed class SecurityDescriptorTests
         Assert.Equal(bytes.Length, length);
     }
 
-    [Theory]
-    [InlineData("S-1")]
-    [InlineData("X-1-5-32")]
-    [InlineData("S-2-5-32")]
-    [InlineData("S-1-5-x")]
-    public void Malformed_sid_text_is_not_valid(string text) => Assert.False(Sid.IsValid(text));
-
     [Fact]
-    public void Sid_read_refuses_another_revision_and_domain_parts_need_the_domain_form()
+    public void Malformed_sids_are_refused_and_domain_parts_need_the_domain_form()
     {
+        Assert.All(["S-1", "X-1-5-32", "S-2-5-32", "S-1-5-x"], text => Assert.False(Sid.IsValid(text)));
         Assert.Throws<FormatException>(() => Sid.Read(Convert.FromHexString("02020000000000052000000020020000"), out _));
         Assert.Equal(("S-1-5-21-1-2-3", 1105u), (Sid.DomainOf("S-1-5-21-1-2-3-1105"), Sid.RidOf("S-1-5-21-1-2-3-1105")));
         Assert.Equal((null, null), (Sid.DomainOf("S-1-5-32-544"), Sid.RidOf("S-1-5-32-544")));
