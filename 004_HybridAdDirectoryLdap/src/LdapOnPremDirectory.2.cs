@@ -89,7 +89,7 @@ public sealed partial class LdapOnPremDirectory : IOnPremDirectory, IOnPremDirec
     private static ObjectKind ClassifyObject(IReadOnlyList<string> classes)
     {
         // The last objectClass value is taken as the structural class. An entry with no classes
-        // maps to Unknown.
+        // maps to Other.
         string structural = classes.Count > 0 ? classes[^1].ToLowerInvariant() : string.Empty;
         return structural switch
         {

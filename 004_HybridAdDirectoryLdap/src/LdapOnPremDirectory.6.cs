@@ -24,7 +24,7 @@ public sealed partial class LdapOnPremDirectory : IOnPremDirectory, IOnPremDirec
         var typeValue = Str(entry, "groupType");
         // groupType is a signed 32-bit value. A security global group reads as -2147483646, which
         // TryParse accepts. Text that does not parse becomes 0, giving a non-security group with
-        // scope None.
+        // scope Unknown.
         var groupType = int.TryParse(typeValue, out var parsed) ? parsed : 0;
         return new GroupDetail
         {

@@ -110,12 +110,10 @@ public sealed partial class LdapOnPremDirectory : IOnPremDirectory, IOnPremDirec
     const int GroupTypeSecurity = unchecked((int)0x80000000);
     const int GroupTypeGlobal = 0x00000002, GroupTypeDomainLocal = 0x00000004, GroupTypeUniversal = 0x00000008;
 
-    async Task<SearchResultEntry?> ReadAsync(string dn, string[] attributes, CancellationToken ct) => await Task.Run(() =>
+    async Task<SearchResultEntry?> ReadAsync(string dn, string[] attributes, CancellationToken ct) => await Task.Run(async () =>
     {
         using var conn = Connect(true);
-        var req = new SearchRequest(dn, "(objectClass=*)", SearchScope.Base, attributes);
-        var resp = (SearchResponse)conn.SendRequest(req);
-        return resp.Entries.Count == 0 ? null : resp.Entries[0];
+        return await ReadOn(conn, dn, attributes, ct);
     }, ct);
 
     async Task<IReadOnlyList<DirectoryObject>> ResolveAsync(IReadOnlyList<string>? dns, CancellationToken ct)

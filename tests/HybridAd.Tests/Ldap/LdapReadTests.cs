@@ -78,6 +78,7 @@ public sealed class LdapReadTests(LdapFixture dc) : IClassFixture<LdapFixture>
         Assert.True(Get("objectGUID") is { IsBinary: true, Syntax: "GUID" });
         Assert.StartsWith("S-1-5-21-", Get("objectSid").Values.Single());
         Assert.Equal("Generalized Time", Get("whenCreated").Syntax);
+        Assert.Null(await dc.Directory.GetAttributesAsync($"CN=nobody,{Staff}"));
 
         var guid = await dc.Directory.GetBinaryValuesAsync(Alice, "objectGUID");
         Assert.Equal(Guid.Parse(Get("objectGUID").Values.Single()), new Guid(Assert.Single(guid)));
