@@ -25,8 +25,8 @@ public sealed class LdapReadTests(LdapFixture dc) : IClassFixture<LdapFixture>
 
         var sales = await dc.Connect(useSsl).ListUsersAsync($"OU=Sales,{Staff}").ToListAsync();
         Assert.Equal("chloe.patel", Assert.Single(sales).SamAccountName);
-        // Active Directory sign-in tells a refused password by this code.
-        Assert.Equal(49, (await Assert.ThrowsAsync<LdapException>(() => dc.Connect(useSsl, dc.User, "wrong").GetRootDseAsync())).ErrorCode);
+        // Active Directory sign-in tells refused credentials by this code (an account of no one, so nobody is locked out).
+        Assert.Equal(49, (await Assert.ThrowsAsync<LdapException>(() => dc.Connect(useSsl, $"nobody@{dc.DnsDomain}", "wrong").GetRootDseAsync())).ErrorCode);
     }
 
     [Fact]
