@@ -15,21 +15,7 @@ public sealed class JsonCloudDirectory : ICloudDirectory
     private sealed class TenantFile
     {
         public List<CloudUser> Users { get; set; } = [];
-        public List<JsonGroup> Groups { get; set; } = [];
-    }
-
-    private sealed class JsonGroup
-    {
-        public required string Id { get; set; }
-        public string? DisplayName { get; set; }
-        public string? Mail { get; set; }
-        public string? Description { get; set; }
-        public bool SecurityEnabled { get; set; }
-        public bool MailEnabled { get; set; }
-        public List<string> GroupTypes { get; set; } = [];
-        public bool? OnPremisesSyncEnabled { get; set; }
-        public string? OnPremisesSecurityIdentifier { get; set; }
-        public List<string> Members { get; set; } = [];
+        public List<CloudGroup> Groups { get; set; } = [];
     }
 
     private readonly List<CloudUser> _users;
@@ -38,17 +24,16 @@ public sealed class JsonCloudDirectory : ICloudDirectory
 
     public JsonCloudDirectory(string path)
     {
-        var file = JsonSerializer.Deserialize<TenantFile>(File.ReadAllText(path),
-            new JsonSerializerOptions { PropertyNameCaseInsensitive = true })!;
+        var text = File.ReadAllText(path);
+        var file = JsonSerializer.Deserialize<TenantFile>(text, new JsonSerializerOptions { PropertyNameCaseInsensitive = true })!;
+        // Each group lists its members' ids beside the group's own fields.
+        using var doc = JsonDocument.Parse(text);
+        _members = doc.RootElement.GetProperty("groups").EnumerateArray().ToDictionary(
+            g => g.GetProperty("id").GetString()!,
+            g => g.GetProperty("members").EnumerateArray().Select(m => m.GetString()!).ToList(),
+            StringComparer.OrdinalIgnoreCase);
         _users = file.Users;
-        _groups = file.Groups.Select(g => new CloudGroup
-        {
-            Id = g.Id, DisplayName = g.DisplayName, Mail = g.Mail, Description = g.Description,
-            SecurityEnabled = g.SecurityEnabled, MailEnabled = g.MailEnabled, GroupTypes = g.GroupTypes,
-            OnPremisesSyncEnabled = g.OnPremisesSyncEnabled, OnPremisesSecurityIdentifier = g.OnPremisesSecurityIdentifier,
-            MemberCount = g.Members.Count,
-        }).ToList();
-        _members = file.Groups.ToDictionary(g => g.Id, g => g.Members, StringComparer.OrdinalIgnoreCase);
+        _groups = file.Groups.Select(g => g with { MemberCount = _members[g.Id].Count }).ToList();
     }
 
     public async IAsyncEnumerable<CloudUser> ListUsersAsync([EnumeratorCancellation] CancellationToken ct = default)
