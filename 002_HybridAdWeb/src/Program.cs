@@ -130,6 +130,11 @@ public class Program
                     }
                 });
             }
+            else
+            {
+                // The launcher's https address is served with the same certificate.
+                builder.WebHost.ConfigureKestrel(k => k.ConfigureHttpsDefaults(h => h.ServerCertificateSelector = (_, _) => listenerCerts.Current));
+            }
         }
         // The same instance that Kestrel's selector captured is registered, so the running app and
         // the listener share one certificate source.
