@@ -296,13 +296,14 @@ public class Program
             // the client receives.
             ctx.Response.StatusCode = status;
             ctx.Response.ContentType = "application/problem+json";
+            // The content type is passed on, or WriteAsJsonAsync would replace it with application/json.
             await ctx.Response.WriteAsJsonAsync(new
             {
                 status,
                 // Classification for the client.
                 type = ex?.GetType().Name,
                 error = msg
-            });
+            }, (System.Text.Json.JsonSerializerOptions?)null, ctx.Response.ContentType);
         }));
 
         // Authentication must run after routing and before authorization, and both before the
