@@ -1,6 +1,7 @@
 using System.Net;
 using System.Net.Sockets;
 using System.Text.Json.Nodes;
+using HybridAd.Core.Licensing;
 using static HybridAd.Tests.Web.ConsoleHost;
 
 namespace HybridAd.Tests.Web;
@@ -113,6 +114,15 @@ public sealed class ConsoleApiTests
         Assert.Equal("licence", (string?)(await Send(admin, "/api/write/enabled", new { dn = Alice, enabled = false }, HttpStatusCode.PaymentRequired))!["title"]);
         await Send(admin, "/api/write/cloud/enabled", new { id = "5c0d0000-0000-4000-8000-000000000001", enabled = false }, HttpStatusCode.PaymentRequired);
         Assert.True((bool)Rows(await Get(admin, "/api/children?dn=" + Q(Staff))).Single(r => (string?)r!["dn"] == Alice)!["enabled"]!);
+    }
+
+    [Fact]
+    public void The_tool_gate_passes_every_tool_without_a_palette_and_only_the_listed_ones_with_one()
+    {
+        Assert.All(License.AllTools, tool => Assert.True(License.Free.ToolAllowed(tool)));
+        var palette = License.Free with { Tools = ["DNS"] };
+        Assert.Equal((true, false), (palette.ToolAllowed("dns"), palette.ToolAllowed("gpmc")));
+        Assert.False((License.Free with { Tools = [] }).ToolAllowed("dns"));
     }
 
     [Fact]
