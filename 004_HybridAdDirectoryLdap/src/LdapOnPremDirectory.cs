@@ -265,6 +265,6 @@ public sealed partial class LdapOnPremDirectory : IOnPremDirectory, IOnPremDirec
         return list.OrderBy(z => z.IsReverse).ThenBy(z => z.Name).ToList();
     }
 
-    static string DnToDns(string dn) =>
+    public static string DnToDns(string dn) =>
         string.Join('.', dn.Split(',').Select(p => p.Trim()).Where(p => p.StartsWith("DC=", StringComparison.OrdinalIgnoreCase)).Select(p => p[3..]));
 }

@@ -41,8 +41,7 @@ public sealed class ActiveDirectorySignIn(SettingsStore settings)
                 // A directory does not take a bare sAMAccountName as a bind name, but it takes the
                 // account's implicit UPN, name@domain, with the domain read from the anonymous rootDSE.
                 var bindName = username.Contains('\\') || username.Contains('@') ? username
-                    : username + "@" + string.Join('.', (await Connect(null, null).GetRootDseAsync(ct)).DefaultNamingContext
-                        .Split(',').Select(p => p.Trim()).Where(p => p.StartsWith("DC=", StringComparison.OrdinalIgnoreCase)).Select(p => p[3..]));
+                    : username + "@" + LdapOnPremDirectory.DnToDns((await Connect(null, null).GetRootDseAsync(ct)).DefaultNamingContext);
                 var dir = Connect(bindName, password);
                 // The typed name may be DOMAIN\sam, a UPN or a bare sAMAccountName.
                 var sam = username.Contains('\\') ? username[(username.IndexOf('\\') + 1)..] : username;
