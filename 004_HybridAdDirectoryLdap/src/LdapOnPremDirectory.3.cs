@@ -258,7 +258,7 @@ public sealed partial class LdapOnPremDirectory : IOnPremDirectory, IOnPremDirec
 
             var add = new AddRequest(dn, "user");
             add.Attributes.Add(new DirectoryAttribute("sAMAccountName", u.SamAccountName));
-            add.Attributes.Add(new DirectoryAttribute("userPrincipalName", u.UserPrincipalName));
+            if (!string.IsNullOrEmpty(u.UserPrincipalName)) add.Attributes.Add(new DirectoryAttribute("userPrincipalName", u.UserPrincipalName));
             if (!string.IsNullOrEmpty(u.GivenName)) add.Attributes.Add(new DirectoryAttribute("givenName", u.GivenName));
             if (!string.IsNullOrEmpty(u.Surname)) add.Attributes.Add(new DirectoryAttribute("sn", u.Surname));
             add.Attributes.Add(new DirectoryAttribute("displayName", u.DisplayName ?? u.Name));

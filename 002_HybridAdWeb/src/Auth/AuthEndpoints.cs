@@ -174,6 +174,7 @@ public static class AuthEndpoints
             }
             // Kept for the session's life so directory reads run as this user.
             // Never persisted, never logged, never echoed back.
+            creds.Sweep();
             creds.Put(sid, r.Upn ?? req.Username, req.Password, TimeSpan.FromHours(s.SignIn.SessionHours), r.CrossDomainLogin);
             // Which directory the account lives in, so its queries go there.
             if (r.DirectoryId is not null) domains.SetHome(sid, r.DirectoryId);

@@ -67,6 +67,11 @@ public sealed class LdapWriteTests(LdapFixture dc) : IClassFixture<LdapFixture>
 
         await W.DeleteAsync(moved, subtree: false);
         Assert.Empty(await dc.Directory.ListChildrenAsync(sub).ToListAsync());
+
+        // The UPN is optional: a user made without one is made all the same.
+        var plain = Name("p");
+        await W.CreateUserAsync(new NewUser(sub, plain, plain, null, null, null, null, null, Password, false, true));
+        Assert.True((await dc.Directory.ListUsersAsync(sub).ToListAsync()).Single() is { UserPrincipalName: null, Enabled: true } u && u.SamAccountName == plain);
     }
 
     [Fact]
