@@ -24,10 +24,9 @@ public sealed class JsonCloudDirectory : ICloudDirectory
 
     public JsonCloudDirectory(string path)
     {
-        var text = File.ReadAllText(path);
-        var file = JsonSerializer.Deserialize<TenantFile>(text, new JsonSerializerOptions { PropertyNameCaseInsensitive = true })!;
+        using var doc = JsonDocument.Parse(File.ReadAllText(path));
+        var file = doc.RootElement.Deserialize<TenantFile>(new JsonSerializerOptions { PropertyNameCaseInsensitive = true })!;
         // Each group lists its members' ids beside the group's own fields.
-        using var doc = JsonDocument.Parse(text);
         _members = doc.RootElement.GetProperty("groups").EnumerateArray().ToDictionary(
             g => g.GetProperty("id").GetString()!,
             g => g.GetProperty("members").EnumerateArray().Select(m => m.GetString()!).ToList(),
