@@ -1,6 +1,5 @@
 using System.DirectoryServices.Protocols;
 using HybridAd.Directory.Ldap;
-using HybridAd.Web.Services;
 using HybridAd.Web.Settings;
 
 namespace HybridAd.Web.Auth;
@@ -30,7 +29,13 @@ public sealed class ActiveDirectorySignIn(SettingsStore settings)
         string? error = null;
         foreach (var d in settings.Current.Directories.Where(d => !d.IsDemo && !string.Equals(d.Host, "demo", StringComparison.OrdinalIgnoreCase)))
         {
-            LdapOnPremDirectory Connect(string? user, string? pw) => new(DirectoryHub.LdapOptionsFor(d, user, pw));
+            LdapOnPremDirectory Connect(string? user, string? pw) => new(new LdapOptions
+            {
+                Host = d.Host, Port = d.Port, UseSsl = d.UseSsl, ValidateCertificate = d.ValidateCertificate,
+                PinnedThumbprintSha256 = d.PinnedThumbprintSha256,
+                TrustedCertificatesDirectory = d.TrustedCertificatesDirectory,
+                BaseDn = d.BaseDn, BindUser = user, BindPassword = pw,
+            });
             try
             {
                 // A directory does not take a bare sAMAccountName as a bind name, but it takes the

@@ -103,16 +103,13 @@ public sealed class DirectoryHub
     public static IOnPremDirectory BuildOnPrem(AppSettings.DirectoryTarget d, string? password)
         => d.IsDemo || string.Equals(d.Host, "demo", StringComparison.OrdinalIgnoreCase)
             ? new DemoOnPremDirectory(Path.Combine(AppContext.BaseDirectory, "seed-users.json"))
-            : new LdapOnPremDirectory(LdapOptionsFor(d, d.ServiceAccount, password));
-
-    /// <summary>The connection settings of a configured directory, bound as the given account.</summary>
-    public static LdapOptions LdapOptionsFor(AppSettings.DirectoryTarget d, string? bindUser, string? password) => new()
-    {
-        Host = d.Host, Port = d.Port, UseSsl = d.UseSsl, ValidateCertificate = d.ValidateCertificate,
-        PinnedThumbprintSha256 = d.PinnedThumbprintSha256,
-        TrustedCertificatesDirectory = d.TrustedCertificatesDirectory,
-        BaseDn = d.BaseDn, BindUser = bindUser, BindPassword = password,
-    };
+            : new LdapOnPremDirectory(new LdapOptions
+            {
+                Host = d.Host, Port = d.Port, UseSsl = d.UseSsl, ValidateCertificate = d.ValidateCertificate,
+                PinnedThumbprintSha256 = d.PinnedThumbprintSha256,
+                TrustedCertificatesDirectory = d.TrustedCertificatesDirectory,
+                BaseDn = d.BaseDn, BindUser = d.ServiceAccount, BindPassword = password,
+            });
 
     public ICloudDirectory BuildCloud(AppSettings.TenantTarget t)
     {

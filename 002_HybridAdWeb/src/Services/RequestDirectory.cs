@@ -75,7 +75,19 @@ public sealed class RequestDirectory
             // Example: home "corp", looking at "lab", with an alternate name stored: bind with
             // that name. Staying home, or having no home or alternate, binds with the original DN.
             var bindDn = home != null && home != target.Id && others != null ? others : dn;
-            Directory = new LdapOnPremDirectory(DirectoryHub.LdapOptionsFor(target, bindDn, pw));
+            Directory = new LdapOnPremDirectory(new LdapOptions
+            {
+                Host = target.Host,
+                Port = target.Port,
+                UseSsl = target.UseSsl,
+                ValidateCertificate = target.ValidateCertificate,
+                PinnedThumbprintSha256 = target.PinnedThumbprintSha256,
+                TrustedCertificatesDirectory = target.TrustedCertificatesDirectory,
+                BaseDn = target.BaseDn,
+                BindUser = bindDn,
+                BindPassword = pw,
+                PageSize = 500
+            });
             Access = Mode.User;
             // Delegated keys carry the session id, so two users on the same domain never share
             // cached results.
