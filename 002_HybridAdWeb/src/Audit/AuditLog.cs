@@ -79,7 +79,9 @@ public sealed class AuditLog : IHostedService, IDisposable
         if (!File.Exists(path)) yield break;
 
         var seen = 0;
-        await foreach (var line in File.ReadLinesAsync(path))
+        // Opened sharing writes, so the writer can go on appending to today's file while it is read.
+        using var reader = new StreamReader(new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite));
+        while (await reader.ReadLineAsync() is { } line)
         {
             if (line.Length == 0) continue;
             AuditEntry? e;

@@ -20,7 +20,7 @@ public sealed class AuditMiddleware
         var path = ctx.Request.Path.Value ?? "";
 
         // API surface only.
-        if (!path.StartsWith("/api/") || path == "/api/auth/me")
+        if (!path.StartsWith("/api/", StringComparison.OrdinalIgnoreCase) || path.Equals("/api/auth/me", StringComparison.OrdinalIgnoreCase))
         {
             await _next(ctx);
             return;

@@ -108,7 +108,7 @@ public static class SetupEndpoints
             {
                 // Saving the same username again, in any case, replaces that admin. This is how a
                 // password is reset, and it keeps usernames unique.
-                s.LocalAdmins.RemoveAll(a => a.Username.Equals(req.Username, StringComparison.OrdinalIgnoreCase));
+                s.LocalAdmins.RemoveAll(a => a.Username.Equals(req.Username.Trim(), StringComparison.OrdinalIgnoreCase));
                 s.LocalAdmins.Add(new AppSettings.LocalAdmin { Username = req.Username.Trim(), PasswordHash = hash });
             });
             audit.Event(Actor(ctx), "setup", null, "settings.localadmin", "ok", req.Username);
@@ -322,8 +322,8 @@ public static class SetupEndpoints
                     $"This licence covers {lic.State.License.Domains} domain(s) and {configured} {(configured == 1 ? "is" : "are")} configured. Contact {AuthEndpoints.Product.Company} for a licence with more domains.",
                     statusCode: StatusCodes.Status402PaymentRequired, title: "licence");
             }
-            // Hosts are compared without case against the request as sent, before trimming.
-            if (st.Current.Directories.Any(d => d.Host.Equals(req.Host, StringComparison.OrdinalIgnoreCase)))
+            // Hosts are compared without case against the trimmed host that would be stored.
+            if (st.Current.Directories.Any(d => d.Host.Equals(req.Host.Trim(), StringComparison.OrdinalIgnoreCase)))
             {
                 return Results.Problem("That domain controller is already configured.", statusCode: StatusCodes.Status409Conflict);
             }

@@ -86,9 +86,14 @@ public sealed class ListenerCertificates
         X509Certificate2? loaded = null;
         try
         {
-            // Load never throws and returns null on any failure, so a broken configured
-            // certificate drops through to the self-signed one here.
-            loaded = Load(l, st) ?? SelfSigned(st, regenerate: false);
+            // Load never throws and returns null on any failure. Generating the self-signed one
+            // rewrites the listener settings, so it is done only when no certificate of the
+            // admin's is configured; one that fails to load stays configured for the next start,
+            // and this run uses the in-memory certificate below.
+            var configured = (!string.IsNullOrEmpty(l.CertificateThumbprint) && OperatingSystem.IsWindows())
+                || !string.IsNullOrEmpty(l.CertificatePemPath)
+                || (!string.IsNullOrEmpty(l.CertificatePfxPath) && Path.GetFileName(l.CertificatePfxPath) != SelfSignedFile);
+            loaded = Load(l, st) ?? (configured ? null : SelfSigned(st, regenerate: false));
         }
         catch (Exception ex)
         {
@@ -270,7 +275,7 @@ public sealed class ListenerCertificates
                 return FromStore(l.CertificateThumbprint);
 
             // A PFX path whose file is missing is not treated as an error. It falls through to the
-            // PEM settings and, failing those, to the self-signed certificate.
+            // PEM settings and, failing those, to the fallback in Initialise.
             if (!string.IsNullOrEmpty(l.CertificatePfxPath) && File.Exists(DataDirectory.Expand(l.CertificatePfxPath)))
                 return X509CertificateLoader.LoadPkcs12FromFile(DataDirectory.Expand(l.CertificatePfxPath), st.Unprotect(l.CertificatePfxPassword), KeyFlags);
 

@@ -20,7 +20,7 @@ public static class DataDirectory
     {
         // The configuration key wins over the environment variable, and an empty value counts as
         // unset.
-        var configured = config["DataDirectory"] ?? System.Environment.GetEnvironmentVariable("HYBRIDAD_DATA");
+        var configured = string.IsNullOrEmpty(config["DataDirectory"]) ? System.Environment.GetEnvironmentVariable("HYBRIDAD_DATA") : config["DataDirectory"];
         if (!string.IsNullOrEmpty(configured))
         {
             // Only a leading "~/" is expanded; any other path is used as given.

@@ -132,7 +132,7 @@ public sealed class ConsoleApiTests
         var admin = await host.SetUpAsync();
         var reader = host.CreateClient(new() { BaseAddress = new Uri("https://localhost") });
         reader.DefaultRequestHeaders.Authorization = new("Bearer",
-            (string)(await Send(admin, "/api/auth/tokens", new { name = "audit", roles = new[] { "Reader" } }))!["secret"]!);
+            (string)(await Send(admin, "/API/auth/tokens", new { name = "audit", roles = new[] { "Reader" } }))!["secret"]!);
 
         var today = DateTime.UtcNow.ToString("yyyy-MM-dd");
         Assert.Contains(today, (await Get(admin, "/api/audit/days")).AsArray().Select(d => (string?)d));
@@ -143,6 +143,11 @@ public sealed class ConsoleApiTests
         Assert.True(Has(setup, "action", "setup.complete"));
         Assert.All(setup, e => Assert.Equal("(setup token)", (string?)e!["actor"]));
         Assert.True(Has(await Get(admin, $"/api/audit?day={today}"), "action", "signin.ok"));
+        // The API's routes match in any case, and so does the trail: the token made above is in it.
+        JsonNode day = new JsonArray();
+        for (var i = 0; i < 50 && !Has(day, "action", "POST /API/auth/tokens"); i++, await Task.Delay(100))
+            day = await Get(admin, $"/api/audit?day={today}");
+        Assert.True(Has(day, "action", "POST /API/auth/tokens"));
 
         // The reader asks for the setup entries and gets their own name's.
         var own = Rows(await Get(reader, "/api/audit?actor=" + Q("(setup token)")));

@@ -54,6 +54,35 @@ public sealed class SetupAndSignInTests
     }
 
     [Fact]
+    public async Task An_uploaded_PFX_is_served_and_stays_configured_when_it_cannot_be_loaded_at_a_start()
+    {
+        using var host = new ConsoleHost();
+        var page = host.Browser();
+        await Send(page, "/api/setup/token", new { token = host.SetupToken });
+        using var rsa = System.Security.Cryptography.RSA.Create(2048);
+        using var cert = new System.Security.Cryptography.X509Certificates.CertificateRequest("CN=console.contoso.test", rsa,
+            System.Security.Cryptography.HashAlgorithmName.SHA256, System.Security.Cryptography.RSASignaturePadding.Pkcs1)
+            .CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(90));
+        using var form = new MultipartFormDataContent
+        {
+            { new ByteArrayContent(cert.Export(System.Security.Cryptography.X509Certificates.X509ContentType.Pfx, "pfx-pass")), "file", "listener.pfx" },
+            { new StringContent("pfx-pass"), "password" },
+        };
+        Assert.Equal(HttpStatusCode.OK, (await page.PostAsync("/api/setup/listener/certificate/pfx", form)).StatusCode);
+        Assert.Equal(cert.Thumbprint, (string?)(await Get(page, "/api/setup/listener/certificate"))["current"]!["thumbprint"]);
+
+        // The next start cannot read the file (a share not mounted yet): it serves a temporary
+        // certificate and keeps the admin's for the start after.
+        var store = host.Services.GetRequiredService<SettingsStore>();
+        var pfx = store.Current.Listener.CertificatePfxPath!;
+        File.Move(pfx, pfx + ".away");
+        var listener = host.Services.GetRequiredService<HybridAd.Web.Services.ListenerCertificates>();
+        listener.Initialise(store);
+        Assert.NotNull(listener.Current);
+        Assert.Equal(pfx, store.Current.Listener.CertificatePfxPath);
+    }
+
+    [Fact]
     public async Task The_setup_token_works_only_until_setup_completes()
     {
         using var host = new ConsoleHost();
