@@ -213,7 +213,8 @@ public sealed partial class LdapOnPremDirectory : IOnPremDirectory, IOnPremDirec
     private bool VerifyCertificate(LdapConnection _, X509Certificate cert)
     {
         // Pinning accepts only a certificate whose SHA-256 equals the pin; disabled validation accepts
-        // any certificate; otherwise the chain must build (revocation is not checked).
+        // any certificate; otherwise the chain must build (revocation is not checked) and the
+        // certificate must name the host connected to.
         if (!string.IsNullOrEmpty(_options.PinnedThumbprintSha256))
             return string.Equals(Convert.ToHexString(SHA256.HashData(cert.GetRawCertData())), _options.PinnedThumbprintSha256, StringComparison.OrdinalIgnoreCase);
         if (!_options.ValidateCertificate)
@@ -222,7 +223,8 @@ public sealed partial class LdapOnPremDirectory : IOnPremDirectory, IOnPremDirec
         // The chain must build to a trusted root, but revocation is not checked, so an offline CRL
         // endpoint cannot fail the bind.
         chain.ChainPolicy.RevocationMode = X509RevocationMode.NoCheck;
-        return chain.Build(new X509Certificate2(cert));
+        var presented = new X509Certificate2(cert);
+        return chain.Build(presented) && presented.MatchesHostname(_options.Host);
     }
 
     // --- attribute mapping -------------------------------------------------

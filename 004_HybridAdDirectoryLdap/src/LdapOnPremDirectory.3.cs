@@ -361,6 +361,6 @@ public sealed partial class LdapOnPremDirectory : IOnPremDirectory, IOnPremDirec
                 if (values.Count > 0)
                     add.Attributes.Add(new DirectoryAttribute(attr, [.. values]));
             await Send(conn, add, ct);
-            return new WriteResult(dn, dn, new[] { "objectClass" }.Concat(o.Attributes.Keys).ToList());
+            return new WriteResult(dn, dn, new[] { "objectClass" }.Concat(o.Attributes.Where(a => a.Value.Count > 0).Select(a => a.Key)).ToList());
         }, o.ParentDn, "create object");
 }

@@ -212,7 +212,7 @@ public sealed partial class LdapOnPremDirectory : IOnPremDirectory, IOnPremDirec
             list.Add(new GpoInfo(gid, Str(e, "displayName") ?? raw, e.DistinguishedName, Str(e, "gPCFileSysPath"),
                 int.TryParse(Str(e, "versionNumber"), out var v) ? v : 0,
                 (flags & 1) != 0, (flags & 2) != 0,
-                wql?.Split(';').ElementAtOrDefault(2),
+                wql?.Split(';').ElementAtOrDefault(1),
                 ParseGeneralizedTime(Str(e, "whenCreated")), ParseGeneralizedTime(Str(e, "whenChanged"))));
         }
         return list.OrderBy(g => g.DisplayName, StringComparer.OrdinalIgnoreCase).ToList();

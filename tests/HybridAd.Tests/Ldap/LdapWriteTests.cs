@@ -152,6 +152,9 @@ public sealed class LdapWriteTests(LdapFixture dc) : IClassFixture<LdapFixture>
         Assert.Equal(created.NewDn, gpo.Dn, ignoreCase: true);
         try
         {
+            // A WMI filter is named by the GUID in the middle of [domain;{GUID};0].
+            await W.ModifyAsync(gpo.Dn, [new AttributeChange("gPCWQLFilter", [$"[{dc.DnsDomain};{{6F1D4A2B-0000-4000-8000-000000000001}};0]"], ChangeOp.Replace)]);
+            Assert.Equal("{6F1D4A2B-0000-4000-8000-000000000001}", (await dc.Directory.ListGposAsync()).Single(g => g.Id == gpo.Id).WmiFilter);
             await W.SetGpLinksAsync(dc.RunOu, [new GpLink(gpo.Id, gpo.Dn, 1, Enforced: true, Disabled: false)]);
             Assert.True(Assert.Single(await dc.Directory.GetGpLinksAsync(dc.RunOu)) is { Enforced: true, Disabled: false } l && l.GpoId == gpo.Id);
             var target = Assert.Single(await dc.Directory.GetGpoLinkTargetsAsync(gpo.Id));
