@@ -530,7 +530,7 @@ public DemoOnPremDirectory(string seedUsersJsonPath)
                 throw new DirectoryWriteException("That record already exists.", "exists");
 
             // RFC 1034: a name with a CNAME may hold nothing else.
-            if (type.Equals("CNAME", StringComparison.OrdinalIgnoreCase) && z.Any(r => r.Name.Equals(n, StringComparison.OrdinalIgnoreCase)))
+            if (z.Any(r => r.Name.Equals(n, StringComparison.OrdinalIgnoreCase) && (type.Equals("CNAME", StringComparison.OrdinalIgnoreCase) || r.Type == "CNAME")))
                 throw new DirectoryWriteException("A CNAME cannot coexist with other records at the same name.", "constraint");
             if (type.Equals("SOA", StringComparison.OrdinalIgnoreCase))
                 throw new DirectoryWriteException("A zone has exactly one SOA record; edit it from the zone's properties.", "constraint");
@@ -931,6 +931,9 @@ public DemoOnPremDirectory(string seedUsersJsonPath)
                 else
                     _members[k].RemoveAll(m => m.Equals(dn, StringComparison.OrdinalIgnoreCase) || m.EndsWith(suffix, StringComparison.OrdinalIgnoreCase));
             }
+            // gPLink is an attribute of the scope, so it goes with it.
+            foreach (var k in _gpLinks.Keys.Where(k => k.Equals(dn, StringComparison.OrdinalIgnoreCase) || k.EndsWith(suffix, StringComparison.OrdinalIgnoreCase)).ToList())
+                _gpLinks.Remove(k);
             return Task.FromResult(new WriteResult(dn, null, Array.Empty<string>()));
         }
     }
@@ -1131,5 +1134,7 @@ public DemoOnPremDirectory(string seedUsersJsonPath)
             _members.Remove(k);
             _members[R(k)] = v;
         }
+        foreach (var k in _gpLinks.Keys.ToList())
+            if (_gpLinks.Remove(k, out var links)) _gpLinks[R(k)] = links;
     }
 }

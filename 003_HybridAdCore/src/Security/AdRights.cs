@@ -464,8 +464,8 @@ public static class AdRights
             [new("bf967a92-0de6-11d0-a285-00aa003049e2")] = "server",
             [new("f780acc0-56f0-11d1-a9c6-0000f80367c1")] = "nTDSSiteSettings",
             // DNS zones and nodes
-            [new("e0fa1e8c-9b45-11d0-afdd-00c04fd930c9")] = "dnsZone",
-            [new("e0fa1e8b-9b45-11d0-afdd-00c04fd930c9")] = "dnsNode",
+            [new("e0fa1e8c-9b45-11d0-afdd-00c04fd930c9")] = "dnsNode",
+            [new("e0fa1e8b-9b45-11d0-afdd-00c04fd930c9")] = "dnsZone",
             // Exchange servers
             [new("bf967a81-0de6-11d0-a285-00aa003049e2")] = "msExchExchangeServer",
             [new("89e31c12-8530-11d0-afda-00c04fd930c9")] = "foreignSecurityPrincipal",

@@ -53,12 +53,12 @@ public sealed class SecurityDescriptor
             var len = BinaryPrimitives.ReadUInt16LittleEndian(b[(offSacl + 2)..]);
             sd.SaclRaw = b.Slice(offSacl, len).ToArray();
         }
-        // A DACL-present flag with a zero offset becomes an empty list, distinct from null (no
-        // DACL at all).
+        // A DACL-present flag with a zero offset is a null DACL, which grants everyone access, so
+        // it stays null like no DACL at all, which means the same; an empty list would deny all.
         if (offDacl > 0 && (sd.Control & DaclPresent) != 0)
             sd.Dacl = ParseAcl(b[offDacl..]);
         else if ((sd.Control & DaclPresent) != 0)
-            sd.Dacl = []; // present-but-null is an empty DACL
+            sd.Dacl = null; // present-but-null is a null DACL
 
         return sd;
     }

@@ -58,5 +58,5 @@ public static class Sid
 
     /// <summary>Last sub-authority, which for a well-known principal is the whole identity.</summary>
     public static uint? RidOf(string sid)
-        => DomainOf(sid) is not null && uint.TryParse(sid[(sid.LastIndexOf('-') + 1)..], out var r) ? r : null;
+        => IsValid(sid) && uint.TryParse(sid[(sid.LastIndexOf('-') + 1)..], out var r) ? r : null;
 }

@@ -111,6 +111,10 @@ public sealed class DemoOnPremDirectoryTests
         var names = await d.ResolveSidsAsync([aliceSid, "S-1-5-32-544", DomainSid + "-512", "S-1-5-21-9-9-9-1234"]);
         Assert.Equal([("Alice Morgan", "User"), ("Administrators", "WellKnown"), ("Domain Admins", "Group"), ("S-1-5-21-9-9-9-1234", "Unknown")],
             names.Select(n => (n.Name, n.Kind)));
+        // An ACE on a DNS zone or node names its class as the schema does.
+        var catalogue = await d.GetRightsCatalogueAsync();
+        Assert.Equal(["dnsZone", "dnsNode"], new[] { "e0fa1e8b-9b45-11d0-afdd-00c04fd930c9", "e0fa1e8c-9b45-11d0-afdd-00c04fd930c9" }
+            .Select(g => catalogue.Single(r => r.Id == Guid.Parse(g)).Name));
     }
 
     [Fact]
@@ -180,6 +184,8 @@ public sealed class DemoOnPremDirectoryTests
         Assert.Equal("Morgan, Alice", (await User(d, "alice.morgan")).Name);
         await d.RenameAsync("OU=Staff," + Root, "Employees");
         Assert.Equal(7, (await d.ListUsersAsync("OU=Employees," + Root).ToListAsync()).Count);
+        // The OU's GPO link goes with it.
+        Assert.Equal(["Employees"], (await d.GetGpoLinkTargetsAsync(StaffPolicy)).Select(t => t.Name));
     }
 
     [Fact]
@@ -190,6 +196,8 @@ public sealed class DemoOnPremDirectoryTests
         Assert.Empty(await d.ListUsersAsync("OU=Contractors," + Root).ToListAsync());
         Assert.Empty((await d.GetGroupAsync("CN=Contractors,OU=Groups," + Root))!.Members);
         Assert.DoesNotContain((await d.GetGroupAsync("CN=IT Admins,OU=Groups," + Root))!.Members, m => m.Name == "Isla Frost");
+        await d.DeleteAsync("OU=Staff," + Root, subtree: true);
+        Assert.Empty(await d.GetGpoLinkTargetsAsync(StaffPolicy));
     }
 
     [Fact]

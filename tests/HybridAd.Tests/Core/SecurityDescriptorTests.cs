@@ -39,6 +39,11 @@ public sealed class SecurityDescriptorTests
         var sd = SecurityDescriptor.Parse(bytes);
         Assert.Equal(("S-1-5-32-544", "S-1-5-21-1-2-3-513", 28, 3, true), (sd.Owner, sd.Group, sd.SaclRaw!.Length, sd.Dacl!.Count, sd.IsProtected));
         Assert.Equal(bytes, sd.ToBytes());
+
+        // DACL present at offset zero is a null DACL (everyone has access): it must not come back
+        // as an empty DACL, which would deny everyone.
+        var nullDacl = SecurityDescriptor.Parse(Convert.FromHexString("01000480" + "14000000" + "00000000" + "00000000" + "00000000" + Ba));
+        Assert.Null(SecurityDescriptor.Parse(nullDacl.ToBytes()).Dacl);
     }
 
     [Fact]
@@ -92,6 +97,6 @@ public sealed class SecurityDescriptorTests
         Assert.All(["S-1", "X-1-5-32", "S-2-5-32", "S-1-5-x"], text => Assert.False(Sid.IsValid(text)));
         Assert.Throws<FormatException>(() => Sid.Read(Convert.FromHexString("02020000000000052000000020020000"), out _));
         Assert.Equal(("S-1-5-21-1-2-3", 1105u), (Sid.DomainOf("S-1-5-21-1-2-3-1105"), Sid.RidOf("S-1-5-21-1-2-3-1105")));
-        Assert.Equal((null, null), (Sid.DomainOf("S-1-5-32-544"), Sid.RidOf("S-1-5-32-544")));
+        Assert.Equal((null, 544u), (Sid.DomainOf("S-1-5-32-544"), Sid.RidOf("S-1-5-32-544")));
     }
 }
