@@ -46,8 +46,8 @@ public sealed class DemoOnPremDirectory : IOnPremDirectory, IOnPremDirectoryWrit
 
     private readonly Dictionary<string, byte[]> _sds;
     private readonly Dictionary<string, byte[]> _certs;
-    private readonly object _sec = new();
-    private readonly object _w = new();
+    private readonly object _securityLock = new();
+    private readonly object _writeLock = new();
     private readonly HashSet<string> _locked;
 
 public DemoOnPremDirectory(string seedUsersJsonPath)
@@ -150,8 +150,8 @@ public DemoOnPremDirectory(string seedUsersJsonPath)
             });
         }
 
-        foreach (var fterm in new[] { "Finance Team", "IT Admins", "All Staff", "Contractors" })
-            Add($"CN={fterm},OU=Groups,{Root}", ObjectKind.Group, description: "Contoso security group");
+        foreach (var group in new[] { "Finance Team", "IT Admins", "All Staff", "Contractors" })
+            Add($"CN={group},OU=Groups,{Root}", ObjectKind.Group, description: "Contoso security group");
 
         Members("Finance Team", "alice.morgan", "harry.cole");
         Members("IT Admins", "ben.okafor", "farid.hassan", "isla.frost");
@@ -168,39 +168,39 @@ public DemoOnPremDirectory(string seedUsersJsonPath)
 
         // ---- The configuration partition (replication topology) ----
         // A second site gives the tree something to show beyond the defaults.
-        K(Config, ObjectKind.Container);
-        K(Sites, ObjectKind.SitesContainer);
+        AddObject(Config, ObjectKind.Container);
+        AddObject(Sites, ObjectKind.SitesContainer);
         foreach (var site in new[] { "Default-First-Site-Name", "Branch-Leeds" })
         {
-            K($"CN={site},{Sites}", ObjectKind.Site);
-            K($"CN=Servers,CN={site},{Sites}", ObjectKind.ServersContainer);
-            K($"CN=NTDS Site Settings,CN={site},{Sites}", ObjectKind.SiteSettings);
+            AddObject($"CN={site},{Sites}", ObjectKind.Site);
+            AddObject($"CN=Servers,CN={site},{Sites}", ObjectKind.ServersContainer);
+            AddObject($"CN=NTDS Site Settings,CN={site},{Sites}", ObjectKind.SiteSettings);
         }
-        K($"CN=DC01,CN=Servers,CN=Default-First-Site-Name,{Sites}", ObjectKind.Server);
-        K($"CN=NTDS Settings,CN=DC01,CN=Servers,CN=Default-First-Site-Name,{Sites}", ObjectKind.NtdsSettings);
-        K($"CN=DC02,CN=Servers,CN=Branch-Leeds,{Sites}", ObjectKind.Server);
-        K($"CN=NTDS Settings,CN=DC02,CN=Servers,CN=Branch-Leeds,{Sites}", ObjectKind.NtdsSettings);
-        K($"CN=a1b2c3d4-0000-4000-8000-000000000001,CN=NTDS Settings,CN=DC01,CN=Servers,CN=Default-First-Site-Name,{Sites}", ObjectKind.NtdsConnection,
+        AddObject($"CN=DC01,CN=Servers,CN=Default-First-Site-Name,{Sites}", ObjectKind.Server);
+        AddObject($"CN=NTDS Settings,CN=DC01,CN=Servers,CN=Default-First-Site-Name,{Sites}", ObjectKind.NtdsSettings);
+        AddObject($"CN=DC02,CN=Servers,CN=Branch-Leeds,{Sites}", ObjectKind.Server);
+        AddObject($"CN=NTDS Settings,CN=DC02,CN=Servers,CN=Branch-Leeds,{Sites}", ObjectKind.NtdsSettings);
+        AddObject($"CN=a1b2c3d4-0000-4000-8000-000000000001,CN=NTDS Settings,CN=DC01,CN=Servers,CN=Default-First-Site-Name,{Sites}", ObjectKind.NtdsConnection,
           "<automatically generated> from DC02");
-        K($"CN=a1b2c3d4-0000-4000-8000-000000000002,CN=NTDS Settings,CN=DC02,CN=Servers,CN=Branch-Leeds,{Sites}", ObjectKind.NtdsConnection,
+        AddObject($"CN=a1b2c3d4-0000-4000-8000-000000000002,CN=NTDS Settings,CN=DC02,CN=Servers,CN=Branch-Leeds,{Sites}", ObjectKind.NtdsConnection,
           "<automatically generated> from DC01");
 
-        K($"CN=Subnets,{Sites}", ObjectKind.SubnetsContainer);
-        K($"CN=192.168.0.0/24,CN=Subnets,{Sites}", ObjectKind.Subnet, "Head office");
-        K($"CN=10.20.0.0/16,CN=Subnets,{Sites}", ObjectKind.Subnet, "Leeds branch");
+        AddObject($"CN=Subnets,{Sites}", ObjectKind.SubnetsContainer);
+        AddObject($"CN=192.168.0.0/24,CN=Subnets,{Sites}", ObjectKind.Subnet, "Head office");
+        AddObject($"CN=10.20.0.0/16,CN=Subnets,{Sites}", ObjectKind.Subnet, "Leeds branch");
 
-        K($"CN=Inter-Site Transports,{Sites}", ObjectKind.TransportsContainer);
-        K($"CN=IP,CN=Inter-Site Transports,{Sites}", ObjectKind.Transport);
-        K($"CN=SMTP,CN=Inter-Site Transports,{Sites}", ObjectKind.Transport);
-        K($"CN=DEFAULTIPSITELINK,CN=IP,CN=Inter-Site Transports,{Sites}", ObjectKind.SiteLink, "Cost 100, every 180 minutes");
+        AddObject($"CN=Inter-Site Transports,{Sites}", ObjectKind.TransportsContainer);
+        AddObject($"CN=IP,CN=Inter-Site Transports,{Sites}", ObjectKind.Transport);
+        AddObject($"CN=SMTP,CN=Inter-Site Transports,{Sites}", ObjectKind.Transport);
+        AddObject($"CN=DEFAULTIPSITELINK,CN=IP,CN=Inter-Site Transports,{Sites}", ObjectKind.SiteLink, "Cost 100, every 180 minutes");
 
         // ---- Group Policy ----
-        K(Policies, ObjectKind.Container);
+        AddObject(Policies, ObjectKind.Container);
         foreach (var (id, name) in new[] { (DefaultDomainPolicy, "Default Domain Policy"), (DefaultDcPolicy, "Default Domain Controllers Policy"), (StaffPolicy, "Staff Desktop Lockdown") })
-            K($"CN={{{id.ToString().ToUpperInvariant()}}},CN=Policies,CN=System,DC=contoso,DC=com", ObjectKind.GroupPolicy, name);
+            AddObject($"CN={{{id.ToString().ToUpperInvariant()}}},CN=Policies,CN=System,DC=contoso,DC=com", ObjectKind.GroupPolicy, name);
     }
 
-    private void K(string dn, ObjectKind kind, string? description = null) =>
+    private void AddObject(string dn, ObjectKind kind, string? description = null) =>
         _objects.Add(new()
         {
             DistinguishedName = dn,
@@ -485,7 +485,7 @@ public DemoOnPremDirectory(string seedUsersJsonPath)
     {
         await Task.Delay(20, ct);
         List<DnsRecordInfo> snapshot;
-        lock (_w)
+        lock (_writeLock)
             snapshot = Zone(zoneDn).ToList();
         foreach (var r in snapshot)
             yield return r;
@@ -520,7 +520,7 @@ public DemoOnPremDirectory(string seedUsersJsonPath)
 
     public Task<WriteResult> AddDnsRecordAsync(string zoneDn, string name, string type, string data, int ttl, CancellationToken ct = default)
     {
-        lock (_w)
+        lock (_writeLock)
         {
             var z = Zone(zoneDn);
             var n = DisplayName(name);
@@ -545,7 +545,7 @@ public DemoOnPremDirectory(string seedUsersJsonPath)
 
     public Task<WriteResult> UpdateDnsRecordAsync(string zoneDn, string name, string type, string oldData, string newData, int ttl, CancellationToken ct = default)
     {
-        lock (_w)
+        lock (_writeLock)
         {
             var z = Zone(zoneDn);
             var n = DisplayName(name);
@@ -565,7 +565,7 @@ public DemoOnPremDirectory(string seedUsersJsonPath)
 
     public Task<WriteResult> DeleteDnsRecordAsync(string zoneDn, string name, string type, string data, CancellationToken ct = default)
     {
-        lock (_w)
+        lock (_writeLock)
         {
             if (type.Equals("SOA", StringComparison.OrdinalIgnoreCase))
                 throw new DirectoryWriteException("The SOA record cannot be deleted.", "constraint");
@@ -629,7 +629,7 @@ public DemoOnPremDirectory(string seedUsersJsonPath)
         var o = Obj(dn);
         if (o is null)
             return Task.FromResult<byte[]?>(null);
-        lock (_sec)
+        lock (_securityLock)
         {
             if (!_sds.TryGetValue(dn, out var sd))
             {
@@ -647,11 +647,10 @@ public DemoOnPremDirectory(string seedUsersJsonPath)
     /// </summary>
     private static Security.SecurityDescriptor DefaultDescriptor(DirectoryObject o)
     {
-        const string system = "S-1-5-18", admins = "S-1-5-32-548", preWin = "S-1-5-32-554",
-                     domain = $"{DomainSid}-512", enterpriseAdmins = $"{DomainSid}-519",
-                     authUsers = "S-1-5-11", self = "S-1-5-10", network = "S-1-5-9";
-        const uint genericRead = 0x20094, genericAll = 0xF01FF, allButDelete = 0xF01BD,
-                   controlAccess = 0x100, readWriteProperties = 0x30, listChildren = 0x4;
+        const string system = "S-1-5-18", accountOperators = "S-1-5-32-548", preWin = "S-1-5-32-554",
+                     domainAdmins = $"{DomainSid}-512", enterpriseAdmins = $"{DomainSid}-519",
+                     authUsers = "S-1-5-11", self = "S-1-5-10", enterpriseDomainControllers = "S-1-5-9";
+        const uint allButDelete = 0xF01BD, readWriteProperties = Security.AdRights.ReadProp | Security.AdRights.WriteProp;
         var resetPw = new Guid("00299570-246d-11d0-a768-00aa006e0529");
         var changePw = new Guid("ab721a53-1e2f-11d0-9819-00aa0040529b");
         var userClass = new Guid("bf967aba-0de6-11d0-a285-00aa003049e2");
@@ -659,23 +658,23 @@ public DemoOnPremDirectory(string seedUsersJsonPath)
         var user = o.Kind is ObjectKind.User or ObjectKind.Computer;
         var sd = new Security.SecurityDescriptor
         {
-            Owner = domain, Group = domain, Control = 0x0400,      // SE_DACL_AUTO_INHERITED
+            Owner = domainAdmins, Group = domainAdmins, Control = Security.SecurityDescriptor.DaclAutoInherited,
             Dacl = new(),
         };
-        sd.Dacl.Add(new() { Type = 0, Mask = genericRead, Sid = authUsers });
-        sd.Dacl.Add(new() { Type = 0, Mask = genericAll, Sid = system });
-        sd.Dacl.Add(new() { Type = 0, Mask = allButDelete, Sid = domain });
+        sd.Dacl.Add(new() { Type = Security.Ace.AccessAllowed, Mask = Security.AdRights.StandardRead, Sid = authUsers });
+        sd.Dacl.Add(new() { Type = Security.Ace.AccessAllowed, Mask = Security.AdRights.FullControl, Sid = system });
+        sd.Dacl.Add(new() { Type = Security.Ace.AccessAllowed, Mask = allButDelete, Sid = domainAdmins });
         if (user)
         {
-            sd.Dacl.Add(new() { Type = 5, Mask = controlAccess, ObjectType = changePw, Sid = self });
-            sd.Dacl.Add(new() { Type = 5, Mask = readWriteProperties, ObjectType = personalInfo, Sid = self });
-            sd.Dacl.Add(new() { Type = 0, Mask = allButDelete, Sid = admins });
+            sd.Dacl.Add(new() { Type = Security.Ace.AccessAllowedObject, Mask = Security.AdRights.ControlAccess, ObjectType = changePw, Sid = self });
+            sd.Dacl.Add(new() { Type = Security.Ace.AccessAllowedObject, Mask = readWriteProperties, ObjectType = personalInfo, Sid = self });
+            sd.Dacl.Add(new() { Type = Security.Ace.AccessAllowed, Mask = allButDelete, Sid = accountOperators });
         }
         if (o.Kind is ObjectKind.Domain or ObjectKind.OrganizationalUnit or ObjectKind.Container)
-            sd.Dacl.Add(new() { Type = 0, Flags = 0x02, Mask = genericRead, Sid = network });
-        sd.Dacl.Add(new() { Type = 0, Flags = 0x12, Mask = genericAll, Sid = enterpriseAdmins });
-        sd.Dacl.Add(new() { Type = 0, Flags = 0x12, Mask = listChildren, Sid = preWin });
-        sd.Dacl.Add(new() { Type = 5, Flags = 0x1a, Mask = controlAccess, ObjectType = resetPw, InheritedObjectType = userClass, Sid = admins });
+            sd.Dacl.Add(new() { Type = Security.Ace.AccessAllowed, Flags = Security.Ace.ContainerInherit, Mask = Security.AdRights.StandardRead, Sid = enterpriseDomainControllers });
+        sd.Dacl.Add(new() { Type = Security.Ace.AccessAllowed, Flags = Security.Ace.ContainerInherit | Security.Ace.Inherited, Mask = Security.AdRights.FullControl, Sid = enterpriseAdmins });
+        sd.Dacl.Add(new() { Type = Security.Ace.AccessAllowed, Flags = Security.Ace.ContainerInherit | Security.Ace.Inherited, Mask = Security.AdRights.ListChildren, Sid = preWin });
+        sd.Dacl.Add(new() { Type = Security.Ace.AccessAllowedObject, Flags = Security.Ace.ContainerInherit | Security.Ace.InheritOnly | Security.Ace.Inherited, Mask = Security.AdRights.ControlAccess, ObjectType = resetPw, InheritedObjectType = userClass, Sid = accountOperators });
         sd.Canonicalize();
         return sd;
     }
@@ -685,7 +684,7 @@ public DemoOnPremDirectory(string seedUsersJsonPath)
         if (Obj(dn) is null)
             throw new DirectoryWriteException("The object no longer exists.", "notfound");
         var offered = Security.SecurityDescriptor.Parse(descriptor);
-        lock (_sec)
+        lock (_securityLock)
         {
             var current = _sds.TryGetValue(dn, out var b)
                 ? Security.SecurityDescriptor.Parse(b)
@@ -736,7 +735,7 @@ public DemoOnPremDirectory(string seedUsersJsonPath)
                 // Only users with a mail address carry a certificate.
                 if (user?.Mail is null)
                     return Task.FromResult<IReadOnlyList<byte[]>>(Array.Empty<byte[]>());
-                lock (_sec)
+                lock (_securityLock)
                 {
                     if (!_certs.TryGetValue(dn, out var c))
                     {
@@ -796,7 +795,7 @@ public DemoOnPremDirectory(string seedUsersJsonPath)
 
     public Task<WriteResult> ModifyAsync(string dn, IReadOnlyList<AttributeChange> changes, CancellationToken ct = default)
     {
-        lock (_w)
+        lock (_writeLock)
         {
             var i = Index(dn);
             var o = _objects[i];
@@ -823,7 +822,7 @@ public DemoOnPremDirectory(string seedUsersJsonPath)
 
     public Task<WriteResult> SetPasswordAsync(string dn, string newPassword, bool mustChangeAtNextLogon, bool unlock, CancellationToken ct = default)
     {
-        lock (_w)
+        lock (_writeLock)
         {
             Index(dn);
             if (newPassword.Length < 8 || !newPassword.Any(char.IsDigit) || !newPassword.Any(char.IsUpper))
@@ -836,7 +835,7 @@ public DemoOnPremDirectory(string seedUsersJsonPath)
 
     public Task<WriteResult> SetEnabledAsync(string dn, bool enabled, CancellationToken ct = default)
     {
-        lock (_w)
+        lock (_writeLock)
         {
             var i = Index(dn);
             _objects[i] = _objects[i] with { Enabled = enabled };
@@ -849,7 +848,7 @@ public DemoOnPremDirectory(string seedUsersJsonPath)
 
     public Task<WriteResult> UnlockAsync(string dn, CancellationToken ct = default)
     {
-        lock (_w)
+        lock (_writeLock)
         {
             Index(dn);
             _locked.Remove(dn);
@@ -859,24 +858,24 @@ public DemoOnPremDirectory(string seedUsersJsonPath)
 
     public Task<WriteResult> AddGroupMemberAsync(string groupDn, string memberDn, CancellationToken ct = default)
     {
-        lock (_w)
+        lock (_writeLock)
         {
             if (Obj(groupDn)?.Kind != ObjectKind.Group)
                 throw new DirectoryWriteException("Not a group.", "notfound");
             Index(memberDn);
-            var covered = _members.GetValueOrDefault(groupDn) ?? (_members[groupDn] = new());
-            if (!covered.Contains(memberDn, StringComparer.OrdinalIgnoreCase))
-                covered.Add(memberDn);
+            var members = _members.GetValueOrDefault(groupDn) ?? (_members[groupDn] = new());
+            if (!members.Contains(memberDn, StringComparer.OrdinalIgnoreCase))
+                members.Add(memberDn);
         }
         return Task.FromResult(new WriteResult(groupDn, null, new[] { "member" }));
     }
 
     public Task<WriteResult> RemoveGroupMemberAsync(string groupDn, string memberDn, CancellationToken ct = default)
     {
-        lock (_w)
+        lock (_writeLock)
         {
-            var covered = _members.GetValueOrDefault(groupDn) ?? throw new DirectoryWriteException("Not a group.", "notfound");
-            if (covered.RemoveAll(m => m.Equals(memberDn, StringComparison.OrdinalIgnoreCase)) == 0)
+            var members = _members.GetValueOrDefault(groupDn) ?? throw new DirectoryWriteException("Not a group.", "notfound");
+            if (members.RemoveAll(m => m.Equals(memberDn, StringComparison.OrdinalIgnoreCase)) == 0)
                 throw new DirectoryWriteException("That value is not present.", "notfound");
         }
         return Task.FromResult(new WriteResult(groupDn, null, new[] { "member" }));
@@ -884,7 +883,7 @@ public DemoOnPremDirectory(string seedUsersJsonPath)
 
     public Task<WriteResult> MoveAsync(string dn, string newParentDn, CancellationToken ct = default)
     {
-        lock (_w)
+        lock (_writeLock)
         {
             Index(dn);
             var parent = Obj(newParentDn);
@@ -900,7 +899,7 @@ public DemoOnPremDirectory(string seedUsersJsonPath)
 
     public Task<WriteResult> RenameAsync(string dn, string newName, CancellationToken ct = default)
     {
-        lock (_w)
+        lock (_writeLock)
         {
             Index(dn);
             var oldRdn = dn[..dn.IndexOf('=')];
@@ -914,7 +913,7 @@ public DemoOnPremDirectory(string seedUsersJsonPath)
 
     public Task<WriteResult> DeleteAsync(string dn, bool subtree, CancellationToken ct = default)
     {
-        lock (_w)
+        lock (_writeLock)
         {
             Index(dn);
             if (_objects.Where(o => o.ParentDn.Equals(dn, StringComparison.OrdinalIgnoreCase)).ToList().Count > 0 && !subtree)
@@ -940,9 +939,9 @@ public DemoOnPremDirectory(string seedUsersJsonPath)
 
     public Task<WriteResult> CreateUserAsync(NewUser u, CancellationToken ct = default)
     {
-        lock (_w)
+        lock (_writeLock)
         {
-            Container(u.ParentDn);
+            RequireContainer(u.ParentDn);
             var dn = $"CN={u.Name.Replace(",", "\\,")},{u.ParentDn}";
             if (Obj(dn) is not null)
                 throw new DirectoryWriteException("An object with that name already exists in this container.", "exists");
@@ -965,9 +964,9 @@ public DemoOnPremDirectory(string seedUsersJsonPath)
 
     public Task<WriteResult> CreateGroupAsync(NewGroup g, CancellationToken ct = default)
     {
-        lock (_w)
+        lock (_writeLock)
         {
-            Container(g.ParentDn);
+            RequireContainer(g.ParentDn);
             var dn = $"CN={g.Name.Replace(",", "\\,")},{g.ParentDn}";
             if (Obj(dn) is not null)
                 throw new DirectoryWriteException("An object with that name already exists in this container.", "exists");
@@ -979,7 +978,7 @@ public DemoOnPremDirectory(string seedUsersJsonPath)
 
     public Task<WriteResult> CreateSiteAsync(NewSite s, CancellationToken ct = default)
     {
-        lock (_w)
+        lock (_writeLock)
         {
             var dn = $"CN={s.Name.Replace(",", "\\,")},{s.ParentDn}";
             if (Obj(dn) is not null)
@@ -993,7 +992,7 @@ public DemoOnPremDirectory(string seedUsersJsonPath)
 
     public Task<WriteResult> CreateObjectAsync(NewObject o, CancellationToken ct = default)
     {
-        lock (_w)
+        lock (_writeLock)
         {
             var dn = $"{o.Rdn},{o.ParentDn}";
             if (Obj(o.ParentDn) is null)
@@ -1022,7 +1021,7 @@ public DemoOnPremDirectory(string seedUsersJsonPath)
 
     public Task<WriteResult> SetGpLinksAsync(string scopeDn, IReadOnlyList<GpLink> links, CancellationToken ct = default)
     {
-        lock (_w)
+        lock (_writeLock)
         {
             if (Obj(scopeDn) is null)
                 throw new DirectoryWriteException("The scope does not exist.", "notfound");
@@ -1037,14 +1036,14 @@ public DemoOnPremDirectory(string seedUsersJsonPath)
 
     public Task<WriteResult> SetGpOptionsAsync(string scopeDn, bool blockInheritance, CancellationToken ct = default)
     {
-        lock (_w)
+        lock (_writeLock)
             _gpOptions[scopeDn] = blockInheritance;
         return Task.FromResult(new WriteResult(scopeDn, null, new[] { "gPOptions" }));
     }
 
     public Task<WriteResult> CreateGpoAsync(NewGpo g, CancellationToken ct = default)
     {
-        lock (_w)
+        lock (_writeLock)
         {
             var id = Guid.NewGuid();
             var name = "{" + id.ToString().ToUpperInvariant() + "}";
@@ -1058,7 +1057,7 @@ public DemoOnPremDirectory(string seedUsersJsonPath)
 
     public Task<WriteResult> DeleteGpoAsync(string gpoDn, CancellationToken ct = default)
     {
-        lock (_w)
+        lock (_writeLock)
         {
             var gpo = _gpos.FirstOrDefault(x => x.Dn.Equals(gpoDn, StringComparison.OrdinalIgnoreCase))
                       ?? throw new DirectoryWriteException("The GPO does not exist.", "notfound");
@@ -1077,9 +1076,9 @@ public DemoOnPremDirectory(string seedUsersJsonPath)
 
     public Task<WriteResult> CreateOuAsync(NewOu ou, CancellationToken ct = default)
     {
-        lock (_w)
+        lock (_writeLock)
         {
-            Container(ou.ParentDn);
+            RequireContainer(ou.ParentDn);
             var dn = $"OU={ou.Name.Replace(",", "\\,")},{ou.ParentDn}";
             if (Obj(dn) is not null)
                 throw new DirectoryWriteException("An object with that name already exists in this container.", "exists");
@@ -1090,9 +1089,9 @@ public DemoOnPremDirectory(string seedUsersJsonPath)
 
     public Task<WriteResult> CreateComputerAsync(NewComputer c, CancellationToken ct = default)
     {
-        lock (_w)
+        lock (_writeLock)
         {
-            Container(c.ParentDn);
+            RequireContainer(c.ParentDn);
             var rdn = c.Name.TrimEnd('$').ToUpperInvariant();
             var dn = $"CN={rdn},{c.ParentDn}";
             if (Obj(dn) is not null)
@@ -1110,7 +1109,7 @@ public DemoOnPremDirectory(string seedUsersJsonPath)
         return i;
     }
 
-    private void Container(string dn)
+    private void RequireContainer(string dn)
     {
         var o = Obj(dn);
         if (o is null || !o.IsContainer)
