@@ -98,7 +98,7 @@ public static class DnsRecordParser
         r[5] = 0xF0;
         BinaryPrimitives.WriteUInt32LittleEndian(r.AsSpan(8), serial);
         // Big-endian, matching how Parse reads the TTL.
-        BinaryPrimitives.WriteUInt32BigEndian(r.AsSpan(12), (uint)ttl);
+        BinaryPrimitives.WriteUInt32BigEndian(r.AsSpan(12), ttl);
         BinaryPrimitives.WriteUInt32LittleEndian(r.AsSpan(20), timestampHours);
         data.CopyTo(r, 24);
         return r;
