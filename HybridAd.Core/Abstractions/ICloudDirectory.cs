@@ -4,8 +4,8 @@ namespace HybridAd.Core.Abstractions;
 
 /// <summary>
 /// Read access to the cloud directory (Entra for M365) — users, groups, and group
-/// membership (D098). Nothing here writes it.
-/// Per Design.md Section 8, listings stream as IAsyncEnumerable<T>.
+/// membership. Nothing here writes it.
+/// Listings stream as IAsyncEnumerable<T>.
 /// </summary>
 public interface ICloudDirectory
 {

@@ -22,7 +22,7 @@ public interface ICloudDirectoryWriter
     Task SetAccountEnabledAsync(string id, bool enabled, CancellationToken ct = default);
 
     /// <summary>
-    /// Updates a cloud user's identity properties — the D157 name-based subset: first/last
+    /// Updates a cloud user's identity properties — the name-based subset: first/last
     /// name, display/known-as names, job/mail/alias, UPN, and profile/location fields.
     /// </summary>
     Task UpdateUserAsync(string id, IReadOnlyDictionary<string, string> properties, CancellationToken ct = default);

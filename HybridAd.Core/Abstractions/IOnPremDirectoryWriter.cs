@@ -7,7 +7,7 @@ namespace HybridAd.Core.Abstractions;
 /// The write surface against the on-prem directory — the in-scope guts of
 /// <c>Hybrid.ActiveDirectoryLib</c> (user / group / OU lifecycle and attribute writes). Each op
 /// returns a <see cref="WriteResult"/> that never silently truncates and reports its clamped
-/// outcome (OQ-21). Per Design.md Section 8, async with CancellationToken throughout.
+/// outcome. Async with CancellationToken throughout.
 /// </summary>
 public interface IOnPremDirectoryWriter
 {
@@ -35,7 +35,7 @@ public interface IOnPremDirectoryWriter
     /// <summary>Renames an object (RDN change under its current parent).</summary>
     Task<WriteResult> RenameAsync(string dn, string newName, CancellationToken ct = default);
 
-    /// <summary>Deletes an object; <paramref name="subtree"/> deletes a subtree (OQ-06 opt-in).</summary>
+    /// <summary>Deletes an object; <paramref name="subtree"/> deletes a subtree (opt-in).</summary>
     Task<WriteResult> DeleteAsync(string dn, bool subtree, CancellationToken ct = default);
 
     /// <summary>Creates a user and returns its DN in the result.</summary>
@@ -55,14 +55,14 @@ public interface IOnPremDirectoryWriter
 
     /// <summary>
     /// Creates one of the AD object kinds the specialised creators don't cover
-    /// (D115) — group policy, subnet, site link / bridge, DNS zone / node, and the
+    /// — group policy, subnet, site link / bridge, DNS zone / node, and the
     /// AD-internal containers — and returns its DN in the result.
     /// </summary>
     Task<WriteResult> CreateObjectAsync(NewObject obj, CancellationToken ct = default);
 
     /// <summary>Sets a scope's complete GPO link list — in link order — replacing
     /// what is there. The scope is any <c>gPLink</c> holder: a domain or OU here;
-    /// site-level links are matched by their caller today (D116b).</summary>
+    /// site-level links are matched by their caller today.</summary>
     Task<WriteResult> SetGpLinksAsync(string scopeDn, IReadOnlyList<GpLink> links, CancellationToken ct = default);
 
     /// <summary>Sets a scope's GPO Options — <c>BlockInheritance</c> — writing the
@@ -90,7 +90,7 @@ public interface IOnPremDirectoryWriter
 
     /// <summary>
     /// Writes an object's discretionary ACL from a binary self-relative security
-    /// descriptor (D114) — the template and restore-from-XML targets and SD paste.
+    /// descriptor — the template and restore-from-XML targets and SD paste.
     /// <paramref name="includeOwner"/> also replaces the owner; the write reuses the
     /// read session, so its <c>SeSecurityPrivilege</c> covers SACL and owner.
     /// </summary>

@@ -13,7 +13,7 @@ public enum GroupScope
     Unknown
 }
 
-/// <summary>The directory object class the snap-in's column formatter keys on — these map to the object-type glyph the tree, list, and properties drawer share (PROD-018/019). <see cref="Other"/> is the honest default for a class this build doesn't model (User when <c>userAccountControl</c> is present, per OQ-19).</summary>
+/// <summary>The directory object class the snap-in's column formatter keys on — these map to the object-type glyph the tree, list, and properties drawer share. <see cref="Other"/> is the honest default for a class this build doesn't model (User when <c>userAccountControl</c> is present).</summary>
 public enum ObjectKind
 {
     /// <summary>The domain root (the <c>domainDNS</c> class AD composes it with top).</summary>
@@ -23,7 +23,7 @@ public enum ObjectKind
     /// after Other depend on it keeping its place; new kinds belong at the end.
     /// </summary>
     OrganizationalUnit,
-    /// <summary>Generic containers (CN=Users, CN=Computers — D047).</summary>
+    /// <summary>Generic containers (CN=Users, CN=Computers).</summary>
     Container,
     User,
     Group,
@@ -31,7 +31,7 @@ public enum ObjectKind
     Contact,
     /// <summary>Anything this build doesn't model — still rendered with a safe glyph.</summary>
     Other,
-    /// <summary>The AD-internal sites container (D047, D115).</summary>
+    /// <summary>The AD-internal sites container.</summary>
     SitesContainer,
     Site,
     ServersContainer,
@@ -41,7 +41,7 @@ public enum ObjectKind
     SiteSettings,
     SubnetsContainer,
     Subnet,
-    /// <summary>The inter-site transports container (D115; IP/SMTP partition content rides with a later slice — OQ-88).</summary>
+    /// <summary>The inter-site transports container.</summary>
     TransportsContainer,
     Transport,
     SiteLink,

@@ -1,6 +1,6 @@
 namespace HybridAd.Core.Model;
 
-/// <summary>The matching attribute behind a synced-user pairing (D098's match basis): a shared mS-DS-ConsistencyGuid, the directory's own objectGUID, or the UPN fallback.</summary>
+/// <summary>The matching attribute behind a synced-user pairing: a shared mS-DS-ConsistencyGuid, the directory's own objectGUID, or the UPN fallback.</summary>
 public enum MatchBasis
 {
     /// <summary>
@@ -19,7 +19,7 @@ public enum MatchBasis
 
 /// <summary>
 /// Where an identity exists. A user is exactly one of: on-premises only (not cloud-arrived),
-/// cloud only — the common M365 case, never shadow-created (OQ-13/D014) — or synced, where the
+/// cloud only — the common M365 case, never shadow-created — or synced, where the
 /// same object pairs an on-premises AD user with a cloud user via the match basis.
 /// </summary>
 public enum IdentitySource

@@ -1,4 +1,4 @@
 namespace HybridAd.Core.Write;
 
-/// <summary>One pending change to an attribute (PROD-020 attribute editor): the bounded operation set the shipped editor surfaces.</summary>
+/// <summary>One pending change to an attribute (attribute editor): the bounded operation set the shipped editor surfaces.</summary>
 public enum ChangeOp { Replace, Add, Remove, Clear }

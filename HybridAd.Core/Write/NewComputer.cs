@@ -1,7 +1,7 @@
 namespace HybridAd.Core.Write;
 
 /// <summary>
-/// Input for <see cref="IAdWriter.CreateComputerAsync"/>.
+/// Input for <see cref="Abstractions.IOnPremDirectoryWriter.CreateComputerAsync"/>.
 /// </summary>
 /// <param name="ParentDn">Distinguished name of the parent container (e.g. "OU=Servers,DC=contoso,DC=local").</param>
 /// <param name="Name">Object "Name" (cn value).</param>

@@ -1,7 +1,7 @@
 namespace HybridAd.Core.Write;
 
 /// <summary>
-/// Input for <see cref="IAdWriter.CreateGpoAsync"/>.
+/// Input for <see cref="Abstractions.IOnPremDirectoryWriter.CreateGpoAsync"/>.
 /// </summary>
 public sealed record NewGpo(
     string Name);

@@ -3,7 +3,7 @@ using HybridAd.Core.Model;
 namespace HybridAd.Core.Write;
 
 /// <summary>
-/// Input for <see cref="IAdWriter.CreateGroupAsync"/>.
+/// Input for <see cref="Abstractions.IOnPremDirectoryWriter.CreateGroupAsync"/>.
 /// </summary>
 public sealed record NewGroup(
     string ParentDn,

@@ -1,7 +1,7 @@
 namespace HybridAd.Core.Write;
 
 /// <summary>
-/// Input for <see cref="IAdWriter.CreateOuAsync"/>.
+/// Input for <see cref="Abstractions.IOnPremDirectoryWriter.CreateOuAsync"/>.
 /// </summary>
 public sealed record NewOu(
     string ParentDn,

@@ -1,7 +1,7 @@
 namespace HybridAd.Core.Write;
 
 /// <summary>
-/// Input for <see cref="IAdWriter.CreateSiteAsync"/>.
+/// Input for <see cref="Abstractions.IOnPremDirectoryWriter.CreateSiteAsync"/>.
 /// </summary>
 /// <param name="ParentDn">Distinguished name of the Sites container (e.g. "CN=Sites,CN=Configuration,DC=contoso,DC=local").</param>
 /// <param name="Name">Site name (cn value).</param>

@@ -3,7 +3,7 @@ using HybridAd.Core.Model;
 namespace HybridAd.Core.Write;
 
 /// <summary>
-/// Input for <see cref="IAdWriter.CreateUserAsync"/>.
+/// Input for <see cref="Abstractions.IOnPremDirectoryWriter.CreateUserAsync"/>.
 /// </summary>
 /// <param name="ParentDn">Distinguished name of the parent container (e.g. "OU=Onboarding,DC=contoso,DC=local").</param>
 /// <param name="Name">Object "Name" (cn value).</param>
