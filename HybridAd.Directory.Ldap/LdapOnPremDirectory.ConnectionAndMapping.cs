@@ -34,9 +34,9 @@ public sealed partial class LdapOnPremDirectory : IOnPremDirectory, IOnPremDirec
             }).ToList(), "Large Integer/Interval", false);
         var texts = raw.Select(b => IsText(b) ? System.Text.Encoding.UTF8.GetString(b) : Convert.ToHexString(b)).ToList();
         // "Integer" needs at least one value, because All() on an empty list is true.
-        string synt = lower.StartsWith("when") ? "Generalized Time" : texts.All(t => long.TryParse(t, out _)) && texts.Count > 0 ? "Integer"
+        string syntax = lower.StartsWith("when") ? "Generalized Time" : texts.All(t => long.TryParse(t, out _)) && texts.Count > 0 ? "Integer"
             : texts.Any(t => t.Contains("DC=", StringComparison.OrdinalIgnoreCase) && t.Contains('=')) ? "Distinguished Name" : "Unicode String";
-        return (texts, synt, false);
+        return (texts, syntax, false);
     }
 
     /// <summary>True when the bytes decode as UTF-8 text with no control characters other than tab, CR and LF.</summary>
@@ -81,7 +81,7 @@ public sealed partial class LdapOnPremDirectory : IOnPremDirectory, IOnPremDirec
             ObjectGuid = guid != null && guid.Length == 16 ? new Guid(guid) : Guid.Empty,
             Kind = kind,
             Description = Str(e, "description"),
-            Enabled = (kind is ObjectKind.User or ObjectKind.Computer) && uac is { } u ? (u & 0x2) == 0 : null,
+            Enabled = (kind is ObjectKind.User or ObjectKind.Computer) && uac is { } u ? (u & UfAccountDisable) == 0 : null,
             IsAdvanced = kind is ObjectKind.Container or ObjectKind.Other && DirectoryObject.IsAdvancedContainer(name),
         };
     }
@@ -247,7 +247,7 @@ public sealed partial class LdapOnPremDirectory : IOnPremDirectory, IOnPremDirec
             Surname = Str(e, "sn"),
             Mail = Str(e, "mail"),
             Description = Str(e, "description"),
-            Enabled = (uac & 0x2) == 0,
+            Enabled = (uac & UfAccountDisable) == 0,
             WhenChanged = ParseGeneralizedTime(Str(e, "whenChanged")),
             ConsistencyGuid = cg != null && cg.Length == 16 ? cg : null,
         };
@@ -368,7 +368,7 @@ public sealed partial class LdapOnPremDirectory : IOnPremDirectory, IOnPremDirec
         var soa = await ReadOn(conn, $"DC=@,{zoneDn}", new[] { "dnsRecord" }, ct);
         // With no apex node or no SOA record, nothing is written and 1 is reported as the serial.
         if (soa == null) return 1;
-        var records = Records(soa!);
+        var records = Records(soa);
         // The SOA is found by parsed type, not by position, because the apex node also holds NS
         // and other records in no fixed order.
         int idx = records.FindIndex(r => HybridAd.Core.Parsing.DnsRecordParser.Parse(r).Type == "SOA");

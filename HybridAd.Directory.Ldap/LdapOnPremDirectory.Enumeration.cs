@@ -9,18 +9,18 @@ namespace HybridAd.Directory.Ldap;
 
 public sealed partial class LdapOnPremDirectory : IOnPremDirectory, IOnPremDirectoryWriter
 {
-    public async IAsyncEnumerable<DirectoryObject> EnumerateUsersAsync(
+    public async IAsyncEnumerable<DirectoryObject> EnumerateChildrenAsync(
         string parentDn,
         [EnumeratorCancellation] CancellationToken ct = default)
     {
         await foreach (var entry in PagedSearchAsync(
             parentDn, "(objectClass=*)", SearchScope.OneLevel, ObjectAttributes, ct))
         {
-            yield return MapObject(entry)!;
+            yield return MapObject(entry);
         }
     }
 
-    public async IAsyncEnumerable<DirectoryObject> EnumerateGroupsAsync(
+    public async IAsyncEnumerable<DirectoryObject> EnumerateContainersInPartitionAsync(
         string? baseDn = null,
         [EnumeratorCancellation] CancellationToken ct = default)
     {
@@ -33,7 +33,7 @@ public sealed partial class LdapOnPremDirectory : IOnPremDirectory, IOnPremDirec
             {
                 continue;
             }
-            yield return MapObject(entry)!;
+            yield return MapObject(entry);
         }
     }
 

@@ -30,9 +30,9 @@ public sealed partial class LdapOnPremDirectory : IOnPremDirectory, IOnPremDirec
         {
             Group = group,
             IsSecurity = (groupType & GroupTypeSecurity) != 0,
-            Scope = (groupType & 2) != 0 ? GroupScope.Global
-                : (groupType & 4) != 0 ? GroupScope.DomainLocal
-                : (groupType & 8) != 0 ? GroupScope.Universal
+            Scope = (groupType & GroupTypeGlobal) != 0 ? GroupScope.Global
+                : (groupType & GroupTypeDomainLocal) != 0 ? GroupScope.DomainLocal
+                : (groupType & GroupTypeUniversal) != 0 ? GroupScope.Universal
                 : GroupScope.Unknown,
             Mail = Str(entry, "mail"),
             Members = await ResolveAsync(Strs(entry, "member"), ct),
@@ -100,10 +100,10 @@ public sealed partial class LdapOnPremDirectory : IOnPremDirectory, IOnPremDirec
 
         // Scrub every gPLink value that names this GPO before removing it. A GPO can be
         // linked from containers in the domain and from sites, so both trees are searched.
-        var seed = DnUtil.Rdn(gpoDn);
+        var gpoName = DnUtil.Rdn(gpoDn);
         // The RDN is escaped because it may contain filter characters such as parentheses or an
         // asterisk.
-        var filter = $"(gPLink=*{EscapeFilter(seed)}*)";
+        var filter = $"(gPLink=*{EscapeFilter(gpoName)}*)";
         var scrubbed = new List<(string Dn, string OldLinks)>();
 
         foreach (var search in new[] { root.DefaultNamingContext, $"CN=Sites,{root.ConfigurationNamingContext}" })
@@ -112,7 +112,7 @@ public sealed partial class LdapOnPremDirectory : IOnPremDirectory, IOnPremDirec
             {
                 // Every match is collected before any modify is sent, so no entry is changed while
                 // its paged search is still being read.
-                scrubbed.Add((entry.DistinguishedName!, Str(entry, "gPLink") ?? ""));
+                scrubbed.Add((entry.DistinguishedName, Str(entry, "gPLink") ?? ""));
             }
         }
 

@@ -7,13 +7,10 @@ namespace HybridAd.Directory.Ldap;
 
 public sealed partial class LdapOnPremDirectory : IOnPremDirectory, IOnPremDirectoryWriter
 {
-    private const string RootDseFilter = "(objectClass=*)";
+    private const string MatchAllFilter = "(objectClass=*)";
 
-    // ------------------------------------------------------------------
-    // IOnPremDirectory — Query / IAsyncEnumerable
-    // ------------------------------------------------------------------
 
-    public async IAsyncEnumerable<HybridAd.Core.Model.DirectoryUser> ListUsersAsync(string? baseDn = null, [EnumeratorCancellation] CancellationToken ct = default)
+    public async IAsyncEnumerable<DirectoryUser> ListUsersAsync(string? baseDn = null, [EnumeratorCancellation] CancellationToken ct = default)
     {
         // Falls back to configured BaseDn, then to the RootDSE default naming context, so a null
         // argument still searches the whole domain.
@@ -24,32 +21,29 @@ public sealed partial class LdapOnPremDirectory : IOnPremDirectory, IOnPremDirec
         }
     }
 
-    public async IAsyncEnumerable<HybridAd.Core.Model.DirectoryObject> ListSubtreeAsync(
+    public async IAsyncEnumerable<DirectoryObject> ListSubtreeAsync(
         string baseDn, [EnumeratorCancellation] CancellationToken ct = default)
     {
         // The match-all filter returns every object under baseDn, including baseDn itself, since
         // the scope is subtree.
-        await foreach (var entry in PagedSearchAsync(baseDn, RootDseFilter, SearchScope.Subtree, ObjectAttributes, ct))
+        await foreach (var entry in PagedSearchAsync(baseDn, MatchAllFilter, SearchScope.Subtree, ObjectAttributes, ct))
         {
             yield return MapObject(entry);
         }
     }
 
-    // ------------------------------------------------------------------
-    // Private helpers
-    // ------------------------------------------------------------------
 
     /// <summary>
     /// Paged search that handles RFC 2696 paging (PageResultRequestControl) via a single
     /// LdapConnection/session.
     /// Each page fetch is marshaled through Task.Run because LdapConnection.SendRequest is a blocking API.
     /// </summary>
-    private async IAsyncEnumerable<System.DirectoryServices.Protocols.SearchResultEntry> PagedSearchAsync(
+    private async IAsyncEnumerable<SearchResultEntry> PagedSearchAsync(
         string baseDn, string filter, SearchScope scope, string[]? attributes, [EnumeratorCancellation] CancellationToken ct)
     {
         // The connection lives until enumeration finishes or is disposed, so a consumer that stops
         // early should dispose the enumerator.
-        using var conn = Connect(true)!;
+        using var conn = Connect(true);
         // An empty cookie on the first request asks the server to start a new paged result set.
         byte[] cookie = Array.Empty<byte>();
         do

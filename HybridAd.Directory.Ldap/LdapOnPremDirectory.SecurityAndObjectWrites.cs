@@ -157,8 +157,7 @@ public sealed partial class LdapOnPremDirectory : IOnPremDirectory, IOnPremDirec
             // If the attribute can't be read as an int, the value falls back to the normal-account
             // flag, so enabling or disabling still writes a valid value.
             int current = int.TryParse(Str(entry, "userAccountControl"), out int uac) ? uac : UfNormalAccount;
-            // 0x2 is the account-disabled flag.
-            int updated = enabled ? current & ~0x2 : current | 0x2;
+            int updated = enabled ? current & ~UfAccountDisable : current | UfAccountDisable;
             // When the flag is already in the wanted state, nothing is sent and no attributes are
             // reported as changed.
             if (updated == current)
@@ -215,11 +214,11 @@ public sealed partial class LdapOnPremDirectory : IOnPremDirectory, IOnPremDirec
     public Task<WriteResult> RenameAsync(string dn, string newName, CancellationToken ct = default) =>
         Run(async () =>
         {
-            string compDn = dn[..IndexOfUnescapedComma(dn)];
+            string oldRdn = dn[..IndexOfUnescapedComma(dn)];
             string parent = dn[(IndexOfUnescapedComma(dn) + 1)..];
             // The attribute type is kept as it was, such as CN or OU, and only the escaped value
             // changes.
-            string attr = compDn[..compDn.IndexOf('=')];
+            string attr = oldRdn[..oldRdn.IndexOf('=')];
             string newRdn = $"{attr}={EscapeRdn(newName)}";
             using LdapConnection conn = Connect(true);
             await Send(conn, new ModifyDNRequest(dn, parent, newRdn) { DeleteOldRdn = true }, ct);
@@ -264,7 +263,7 @@ public sealed partial class LdapOnPremDirectory : IOnPremDirectory, IOnPremDirec
             add.Attributes.Add(new DirectoryAttribute("displayName", u.DisplayName ?? u.Name));
             if (!string.IsNullOrEmpty(u.Description)) add.Attributes.Add(new DirectoryAttribute("description", u.Description));
             // Add it disabled (0x2) and with no password required (0x20); the password has to be set on its own.
-            add.Attributes.Add(new DirectoryAttribute("userAccountControl", (UfNormalAccount | 0x20 | 0x2).ToString()));
+            add.Attributes.Add(new DirectoryAttribute("userAccountControl", (UfNormalAccount | UfPasswdNotReqd | UfAccountDisable).ToString()));
             await Send(conn, add, ct);
 
             var pw = new ModifyRequest(dn);
@@ -288,7 +287,7 @@ public sealed partial class LdapOnPremDirectory : IOnPremDirectory, IOnPremDirec
             // This replaces userAccountControl outright, which drops the 0x20 set at creation. The
             // only flag kept is 0x2, and only when the user should stay disabled.
             finish.Modifications.Add(Mod("userAccountControl", DirectoryAttributeOperation.Replace,
-                (u.Enabled ? UfNormalAccount : UfNormalAccount | 0x2).ToString()));
+                (u.Enabled ? UfNormalAccount : UfNormalAccount | UfAccountDisable).ToString()));
             if (u.MustChangePassword)
                 finish.Modifications.Add(Mod("pwdLastSet", DirectoryAttributeOperation.Replace, "0"));
             await Send(conn, finish, ct);
@@ -304,9 +303,9 @@ public sealed partial class LdapOnPremDirectory : IOnPremDirectory, IOnPremDirec
             // GroupTypeSecurity.
             int kind = g.Scope switch
             {
-                GroupScope.Global => 0x2,
-                GroupScope.DomainLocal => 0x4,
-                _ => 0x8
+                GroupScope.Global => GroupTypeGlobal,
+                GroupScope.DomainLocal => GroupTypeDomainLocal,
+                _ => GroupTypeUniversal
             };
             if (g.IsSecurity) kind |= GroupTypeSecurity;
 
@@ -341,7 +340,7 @@ public sealed partial class LdapOnPremDirectory : IOnPremDirectory, IOnPremDirec
             add.Attributes.Add(new DirectoryAttribute("sAMAccountName", $"{machine}$"));
             // 0x1000 marks a workstation trust account, and 0x20 lets it be created without a
             // password.
-            add.Attributes.Add(new DirectoryAttribute("userAccountControl", (0x1000 | 0x20).ToString()));
+            add.Attributes.Add(new DirectoryAttribute("userAccountControl", (UfWorkstationTrust | UfPasswdNotReqd).ToString()));
             if (!string.IsNullOrEmpty(c.Description)) add.Attributes.Add(new DirectoryAttribute("description", c.Description));
             await Send(conn, add, ct);
             return new WriteResult(dn, dn, ["objectClass", "sAMAccountName", "userAccountControl"]);

@@ -43,8 +43,7 @@ public sealed partial class LdapOnPremDirectory : IOnPremDirectory, IOnPremDirec
                     if (bytes == null)
                         continue;
 
-                    int offset = 0;
-                    string sid = Sid.Read(bytes, out offset);
+                    string sid = Sid.Read(bytes, out _);
                     string kind = ClassifyObject(Strs(entry, "objectClass")).ToString();
                     // An entry classified as Other takes its well-known name when one exists.
                     if (kind == "Other" && AdRights.WellKnownName(sid) is { } wellKnown)

@@ -6,7 +6,7 @@ using HybridAd.Core.Parsing;
 
 namespace HybridAd.Directory.Ldap;
 
-/// <summary>On-prem AD read source using System.DirectoryServices.Protocols (wire LDAP).</summary>
+/// <summary>On-prem AD reads and writes using System.DirectoryServices.Protocols (wire LDAP).</summary>
 public sealed partial class LdapOnPremDirectory : IOnPremDirectory, IOnPremDirectoryWriter
 {
     private readonly LdapOptions _options;
@@ -20,9 +20,6 @@ public sealed partial class LdapOnPremDirectory : IOnPremDirectory, IOnPremDirec
 
     // userAccountControl bits.
     const int UfAccountDisable = 2;
-    /// <summary>
-    /// Plain int constants for userAccountControl bits, combined with bitwise flags.
-    /// </summary>
     const int UfPasswdNotReqd = 32;
     const int UfNormalAccount = 512;
     const int UfWorkstationTrust = 4096;
@@ -145,11 +142,11 @@ public sealed partial class LdapOnPremDirectory : IOnPremDirectory, IOnPremDirec
         foreach (string name in e.Attributes.AttributeNames)
         {
             List<byte[]> raw = e.Attributes[name].GetValues(typeof(byte[])).Cast<byte[]>().ToList();
-            var (values, single, isBinary) = Render(name, raw);
+            var (values, syntax, isBinary) = Render(name, raw);
             // For non-binary attributes each value is kept as UTF-8 text when it is readable and
             // as hex otherwise.
-            List<string>? hex = isBinary ? null : raw.Select(b => IsText(b) ? System.Text.Encoding.UTF8.GetString(b) : Convert.ToHexString(b)).ToList();
-            list.Add(new AttributeValue(e.Attributes[name].Name, values, single, isBinary, hex));
+            List<string>? rawValues = isBinary ? null : raw.Select(b => IsText(b) ? System.Text.Encoding.UTF8.GetString(b) : Convert.ToHexString(b)).ToList();
+            list.Add(new AttributeValue(e.Attributes[name].Name, values, syntax, isBinary, rawValues));
         }
         return list.OrderBy(a => a.Name, StringComparer.OrdinalIgnoreCase).ToList();
     }
@@ -170,8 +167,8 @@ public sealed partial class LdapOnPremDirectory : IOnPremDirectory, IOnPremDirec
         }
         string? naming = p == null ? null : Str(p, "fSMORoleOwner");
         // Example: "DC=corp,DC=example,DC=com" becomes "corp.example.com".
-        string dn = DnToDns(root.RootDomainNamingContext);
-        return new ForestInfo(dn, domains.OrderBy(d => d).ToList(), p == null ? Array.Empty<string>() : Strs(p, "uPNSuffixes"),
+        string forestRootDns = DnToDns(root.RootDomainNamingContext);
+        return new ForestInfo(forestRootDns, domains.OrderBy(d => d).ToList(), p == null ? Array.Empty<string>() : Strs(p, "uPNSuffixes"),
             root.ForestFunctionality, root.DomainFunctionality, naming == null ? null : DnUtil.Rdn(DnUtil.Parent(naming)));
     }
 

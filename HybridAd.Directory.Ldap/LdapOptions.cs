@@ -7,7 +7,7 @@ public sealed class LdapOptions
     public required string Host { get; init; }
     /// <summary>LDAPS port (636 by default).</summary>
     public int Port { get; init; } = 636;
-    /// <summary>Default base DN to search inside. When null it is resolved from the rootDSE's &lt;c&gt;defaultNamingContext&lt;/c&gt;.</summary>
+    /// <summary>Default base DN to search inside. When null it is resolved from the rootDSE's <c>defaultNamingContext</c>.</summary>
     public string? BaseDn { get; init; }
     /// <summary>Service-account bind DN.</summary>
     public string? BindUser { get; init; }
