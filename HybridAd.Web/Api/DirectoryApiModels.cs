@@ -1,7 +1,5 @@
 namespace HybridAd.Web.Api;
 
-// ---------------- Request DTOs ------------------------------------------------
-
 public sealed record MemberRequestDto(string GroupDn, string MemberDn, bool Add);
 
 /// <summary>

@@ -1,10 +1,8 @@
 using System;
 using System.Collections.Generic;
 
-// Top-level namespace defs
 namespace HybridAd.Web.Api
 {
-    // --- DTOs ---
     public sealed record NewComputerDto(string ParentDn, string Name, string? Description);
 
     /// <summary>

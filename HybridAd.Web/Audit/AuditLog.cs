@@ -9,7 +9,7 @@ namespace HybridAd.Web.Audit;
 public sealed record AuditEntry(
     DateTimeOffset At,
     string         Actor,
-    string         Method,      // password | sso | totp | api-token | -
+    string         Method,      // local | ad | entra | token | setup | -
     string?        SessionId,
     string         Action,
     string?        Target,

@@ -16,15 +16,15 @@ namespace HybridAd.Web.Auth;
 /// </summary>
 public sealed class SessionCredentialStore
 {
-    private readonly IDataProtector _p;
+    private readonly IDataProtector _protector;
     private readonly ConcurrentDictionary<string, (byte[] Data, DateTimeOffset Expires)> _store = new();
 
     public SessionCredentialStore(IDataProtectionProvider dp)
-        => _p = dp.CreateProtector("HybridAd.SessionCredential.v1");
+        => _protector = dp.CreateProtector("HybridAd.SessionCredential.v1");
 
     // The cross-domain username is optional. Stored in the same protected blob.
     public void Put(string sessionId, string username, string password, TimeSpan lifetime, string? crossDomainUsername = null)
-        => _store[sessionId] = (_p.Protect(Encoding.UTF8.GetBytes(username + "\n" + password + "\n" + crossDomainUsername)), DateTimeOffset.UtcNow + lifetime);
+        => _store[sessionId] = (_protector.Protect(Encoding.UTF8.GetBytes(username + "\n" + password + "\n" + crossDomainUsername)), DateTimeOffset.UtcNow + lifetime);
 
     // (username, password, crossDomainUsername-or-null)
     public (string Username, string Password, string? CrossDomainUsername)? Get(string? sessionId)
@@ -34,7 +34,7 @@ public sealed class SessionCredentialStore
         // session.
         if (e.Expires < DateTimeOffset.UtcNow) { _store.TryRemove(sessionId, out _); return null; }
         // Unprotect throws if the data-protection key ring can no longer decrypt the blob.
-        var plain = Encoding.UTF8.GetString(_p.Unprotect(e.Data));
+        var plain = Encoding.UTF8.GetString(_protector.Unprotect(e.Data));
         var parts = plain.Split('\n', 3);
         // An empty third field is read back as null, matching a Put without a cross-domain name.
         return (parts[0], parts[1], parts.Length > 2 && parts[2].Length > 0 ? parts[2] : null);

@@ -38,7 +38,7 @@ public sealed class SessionInfo
     /// <summary>Normalized login identifier.</summary>
     public string User { get; }
 
-    /// <summary>e.g. "ldap", "local". Not a credential; shown so you can tell the session types apart.</summary>
+    /// <summary>e.g. "ad", "local". Not a credential; shown so you can tell the session types apart.</summary>
     public string Method { get; }
 
     public DateTimeOffset SignedIn { get; }

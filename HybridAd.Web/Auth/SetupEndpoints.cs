@@ -381,7 +381,7 @@ public static class SetupEndpoints
             }
             try
             {
-                var dt = new Settings.AppSettings.TenantTarget
+                var target = new Settings.AppSettings.TenantTarget
                 {
                     TenantId = req.TenantId,
                     ClientId = req.ClientId,
@@ -389,7 +389,7 @@ public static class SetupEndpoints
                     CertificateKeyPath = req.CertificateKeyPath,
                     CertificateThumbprint = req.CertificateThumbprint
                 };
-                var cloud = hub.BuildCloud(dt);
+                var cloud = hub.BuildCloud(target);
                 // The cast assumes BuildCloud returns a GraphCloudDirectory. Any other type throws
                 // here and is reported as a failed test.
                 var tenant = await ((GraphCloudDirectory)cloud).GetTenantAsync(ct);
@@ -475,7 +475,7 @@ public static class SetupEndpoints
                     Readers = Clean(req.Readers)
                 };
                 // Local sign-in is kept on while no local admin exists, whatever the request asks.
-                s.SignIn.AllowLocal = req.AllowLocal || s.LocalAdmins.Count == 0 || req.AllowLocal;
+                s.SignIn.AllowLocal = req.AllowLocal || s.LocalAdmins.Count == 0;
                 s.SignIn.AllowActiveDirectory = req.AllowActiveDirectory;
                 s.SignIn.AllowEntra = req.AllowEntra;
                 s.SignIn.PublicBaseUrl = req.PublicBaseUrl;

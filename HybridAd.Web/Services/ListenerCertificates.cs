@@ -179,8 +179,7 @@ public sealed class ListenerCertificates
         if (cert.NotAfter < DateTime.UtcNow) throw new InvalidOperationException($"That certificate expired on {cert.NotAfter:d}.");
 
         // Re-encrypt with a password we generate, so the stored copy is always ours.
-        var stored = RandomNumberGenerator.GetBytes(24);
-        var pw = Convert.ToBase64String(stored);
+        var pw = Convert.ToBase64String(RandomNumberGenerator.GetBytes(24));
         var path = Path.Combine(_dataDir, UploadedFile);
         // The file is written before the settings are updated. If the update fails, the file on
         // disk no longer matches the stored password.
@@ -339,38 +338,38 @@ public sealed class ListenerCertificates
 
         if (!regenerate && File.Exists(path))
         {
-            var keepL = st.Current.Listener;
+            var listener = st.Current.Listener;
             // The generated file is reused only when the settings still point at a file of that
             // name, because the password needed to open it lives only in the settings. Otherwise a
             // fresh certificate is generated and the existing file is overwritten.
-            if (keepL.CertificatePfxPath is not null && Path.GetFileName(keepL.CertificatePfxPath) == SelfSignedFile)
+            if (listener.CertificatePfxPath is not null && Path.GetFileName(listener.CertificatePfxPath) == SelfSignedFile)
             {
                 // If the stored password no longer opens the file, this falls through to
                 // regeneration. The file is replaced and browsers that accepted the old
                 // certificate will prompt again.
-                try { return X509CertificateLoader.LoadPkcs12FromFile(path, st.Unprotect(keepL.CertificatePfxPassword), KeyFlags); }
+                try { return X509CertificateLoader.LoadPkcs12FromFile(path, st.Unprotect(listener.CertificatePfxPassword), KeyFlags); }
                 catch { }
             }
         }
 
         var host = Environment.MachineName;
-        var domain = host;
+        var fqdn = host;
         try
         {
             // An empty name resolves the local host. A dotted result is taken as the fully
             // qualified name for the CN, and otherwise the bare machine name is used.
             var entry = System.Net.Dns.GetHostEntry("");
-            if (!string.IsNullOrEmpty(entry.HostName) && entry.HostName.Contains('.')) domain = entry.HostName;
+            if (!string.IsNullOrEmpty(entry.HostName) && entry.HostName.Contains('.')) fqdn = entry.HostName;
         }
         catch { }
 
         using var rsa = RSA.Create(2048);
         var req = new CertificateRequest(
-            $"CN={domain}, O=Hybrid AD Manager", rsa, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+            $"CN={fqdn}, O=Hybrid AD Manager", rsa, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
 
         var san = new SubjectAlternativeNameBuilder();
         // Distinct avoids listing the same DNS name twice when no qualified name was found.
-        foreach (var name in new[] { domain, host, "localhost" }.Distinct(StringComparer.OrdinalIgnoreCase))
+        foreach (var name in new[] { fqdn, host, "localhost" }.Distinct(StringComparer.OrdinalIgnoreCase))
             san.AddDnsName(name);
         san.AddIpAddress(System.Net.IPAddress.Loopback);
         req.CertificateExtensions.Add(san.Build());

@@ -68,13 +68,13 @@ public sealed class RequestDirectory
         // The service account is never tried when a delegated credential exists; only "ad"
         // sign-ins carry a password of their own.
         if (method == "ad" && target != null
-            && creds.Get(sid) is (var dn, var pw, var others))
+            && creds.Get(sid) is (var username, var pw, var crossDomainUsername))
         {
             // Bind under the name that belongs to THIS directory — see SessionDomainStore.Home.
             var home = domains.Home(sid);
             // Example: home "corp", looking at "lab", with an alternate name stored: bind with
-            // that name. Staying home, or having no home or alternate, binds with the original DN.
-            var bindDn = home != null && home != target.Id && others != null ? others : dn;
+            // that name. Staying home, or having no home or alternate, binds with the name the user signed in with.
+            var bindUser = home != null && home != target.Id && crossDomainUsername != null ? crossDomainUsername : username;
             Directory = new LdapOnPremDirectory(new LdapOptions
             {
                 Host = target.Host,
@@ -84,7 +84,7 @@ public sealed class RequestDirectory
                 PinnedThumbprintSha256 = target.PinnedThumbprintSha256,
                 TrustedCertificatesDirectory = target.TrustedCertificatesDirectory,
                 BaseDn = target.BaseDn,
-                BindUser = bindDn,
+                BindUser = bindUser,
                 BindPassword = pw,
                 PageSize = 500
             });
@@ -92,7 +92,7 @@ public sealed class RequestDirectory
             // Delegated keys carry the session id, so two users on the same domain never share
             // cached results.
             CacheKey = "sid:" + sid + ":" + tag;
-            RanAs = "delegated:" + bindDn;
+            RanAs = "delegated:" + bindUser;
             return;
         }
 

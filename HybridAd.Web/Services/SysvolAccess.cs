@@ -31,19 +31,19 @@ public sealed class SysvolAccess(
 
     // This session's delegated credential, if it has one, under the name it is bound with on the
     // directory it is looking at. Otherwise the service account of that directory, if configured.
-    private (string Id, string Password)? Credential()
+    private (string User, string Password)? Credential()
     {
         var sid = _http.HttpContext?.User.FindFirst("sid")?.Value;
         // A delegated credential is used even when the request resolved to Demo or Service mode,
         // so folder writes may run under a different identity than the directory bind.
-        if (_creds.Get(sid) is (var dn, var pw, var otherDomains))
+        if (_creds.Get(sid) is (var username, var pw, var crossDomainUsername))
         {
             // If this session moved to another directory than its home, use the name for that one.
             var home = _domains.Home(sid);
-            // Despite its name, stayed is true when the session has moved away from its home
-            // domain; the alternate name is then used, the same choice RequestDirectory makes.
-            var stayed = home != null && _request.Target != null && home != _request.Target.Id;
-            return (stayed && otherDomains != null ? otherDomains : dn, pw);
+            // When the session has moved away from its home domain the alternate name is used,
+            // the same choice RequestDirectory makes.
+            var movedAway = home != null && _request.Target != null && home != _request.Target.Id;
+            return (movedAway && crossDomainUsername != null ? crossDomainUsername : username, pw);
         }
 
         var target = _request.Target;
